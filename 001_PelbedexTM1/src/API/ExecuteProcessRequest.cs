@@ -1,0 +1,15 @@
+/*
+ * Request body for running a server process with named parameter values.
+ */
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using RestSharp;
+
+namespace Pelbedex.TM1.API
+{
+    public class ExecuteProcessRequest
+    {
+        public List<ExecuteProcessParameter> Parameters { get; set; }
+    }
+}
