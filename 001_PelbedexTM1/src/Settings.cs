@@ -275,7 +275,7 @@ namespace Pelbedex.TM1
                     // Deserialisation builds a new Settings, so keys absent from the file take the
                     // property initialisers or type defaults, not the defaults above. The checks
                     // below restore the listed ones.
-                    settings = deserializer.Deserialize<Settings>(yaml);
+                    settings = deserializer.Deserialize<Settings>(yaml) ?? settings;
                     // Reached only after a successful read. If the read fails, HasSettings stays
                     // false and Open later saves the defaults to this same path.
                     settings.HasSettings = true;

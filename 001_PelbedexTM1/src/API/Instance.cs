@@ -416,7 +416,7 @@ namespace Pelbedex.TM1.API
         /// Static, so every Instance sends the same host details. SessionContextHeader reads it on
         /// every direct request, so it must be set before the first call.
         /// </summary>
-        public static ExcelInfo ExcelInfo { get; set; }
+        public static ExcelInfo ExcelInfo { get; set; } = new ExcelInfo();
 
         /// <summary>
         /// Supplies LocaleOverride to RClient and the UseBatchRequests and UseAsyncRequest switches
@@ -1976,7 +1976,7 @@ namespace Pelbedex.TM1.API
 
         /// <summary>
         /// Runs a process with the given parameters and returns its result, including its error log
-        /// entry. Anything other than HasCompleted triggers a fetch of the log content into
+        /// entry. Anything other than CompletedSuccessfully triggers a fetch of the log content into
         /// ErrorLogFile.Content. Failures are logged with the process name and rethrown as
         /// APIException.
         /// </summary>
@@ -1997,7 +1997,7 @@ namespace Pelbedex.TM1.API
 
                 var result = Newtonsoft.Json.JsonConvert.DeserializeObject<ProcessExecuteResult>(res.Content);
 
-                if (result.ProcessExecuteStatusCode == ProcessStatus.HasCompleted)
+                if (result.ProcessExecuteStatusCode == ProcessExecuteStatusCode.CompletedSuccessfully)
                 {
                     return result;
                 }

@@ -130,9 +130,9 @@ namespace Pelbedex.TM1.API
 
                         _logger.Trace("Added admin host (string): {0}", adminHost);
                     }
-                    else if (host is AdminHost)
+                    else if (host is UI.AdminHost)
                     {
-                        AdminHost adminHostObject = (AdminHost)host;
+                        UI.AdminHost adminHostObject = (UI.AdminHost)host;
 
                         responseSettings.AdminHosts2.Add(adminHostObject.URL);
 
