@@ -17,6 +17,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Connection = Pelbedex.TM1.API.Connection;
 
 namespace Pelbedex.TM1.UI
 {

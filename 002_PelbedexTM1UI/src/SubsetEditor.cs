@@ -6,6 +6,7 @@
  * Closing only hides the window, so the same view is reused until the application shuts down.
  */
 using Newtonsoft.Json;
+using Pelbedex.TM1.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Windows;

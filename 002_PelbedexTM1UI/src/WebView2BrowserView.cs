@@ -25,6 +25,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using Pelbedex.TM1.Helpers;
 
 namespace Pelbedex.TM1.UI {
     /// <summary>
@@ -1182,7 +1183,7 @@ namespace Pelbedex.TM1.UI {
             }
             CreateControl();
             // Creation already queues InitializeAsync, which navigates to _pendingUrl.
-            _control.ContextMenu = menu;
+            ((FrameworkElement)_control).ContextMenu = menu;
         }
 
         /// <summary>
