@@ -130,6 +130,12 @@ namespace ArcServerStub
         public string Name { get; set; }
         public string DefaultMember { get; set; }
         public List<ElementModel> Elements { get; set; } = new List<ElementModel>();
+        /// <summary>
+        /// The attributes elements may carry: Name and Type (Numeric, String or Alias).
+        /// </summary>
+        public List<AttributeModel> ElementAttributes { get; set; } = new List<AttributeModel>();
+        public List<SubsetModel> Subsets { get; set; } = new List<SubsetModel>();
+        public List<SubsetModel> PrivateSubsets { get; set; } = new List<SubsetModel>();
 
         [JsonIgnore]
         public DimensionModel Dimension { get; internal set; }
@@ -184,6 +190,10 @@ namespace ArcServerStub
         public string Type { get; set; } = "Numeric";
         public Dictionary<string, double> Components { get; set; } = new Dictionary<string, double>();
         public Dictionary<string, JToken> Attributes { get; set; } = new Dictionary<string, JToken>();
+        /// <summary>
+        /// Attribute values per locale, such as "de".
+        /// </summary>
+        public Dictionary<string, Dictionary<string, JToken>> LocalizedAttributes { get; set; } = new Dictionary<string, Dictionary<string, JToken>>();
 
         [JsonIgnore]
         public int Index { get; internal set; }
@@ -192,6 +202,37 @@ namespace ArcServerStub
 
         public bool IsConsolidated => Components.Count > 0;
         public bool IsString => Type == "String";
+
+        /// <summary>
+        /// The values of a "Picklist" attribute written as TM1 does: "static:a:b".
+        /// </summary>
+        public string[] Picklist
+        {
+            get
+            {
+                JToken value;
+                if (!Attributes.TryGetValue("Picklist", out value)) return null;
+                var text = (string)value;
+                return text.StartsWith("static:") ? text.Substring(7).Split(':') : null;
+            }
+        }
+    }
+
+    public class AttributeModel
+    {
+        public string Name { get; set; }
+        public string Type { get; set; } = "String";
+    }
+
+    public class SubsetModel
+    {
+        public string Name { get; set; }
+        public string Alias { get; set; }
+        /// <summary>
+        /// An MDX set expression for a dynamic subset; null for a static one.
+        /// </summary>
+        public string Expression { get; set; }
+        public List<string> Elements { get; set; } = new List<string>();
     }
 
     public class CubeModel
@@ -206,6 +247,10 @@ namespace ArcServerStub
         /// Leaf cells, keyed as Cells, that no one may write.
         /// </summary>
         public List<string> ReadOnly { get; set; } = new List<string>();
+        /// <summary>
+        /// Drill-through script names offered on every leaf cell.
+        /// </summary>
+        public List<string> Drillthrough { get; set; } = new List<string>();
 
         [JsonIgnore]
         public List<DimensionModel> DimensionModels { get; private set; }

@@ -246,6 +246,9 @@ namespace ArcServerStub
     /// </summary>
     public static class FilterExpression
     {
+        // Attribute types compared by number, as in "Type eq 2" for aliases.
+        private static readonly Dictionary<string, string> AttributeTypeCodes = new Dictionary<string, string> { ["Numeric"] = "1", ["Alias"] = "2", ["String"] = "3" };
+
         public static bool Matches(string filter, Ent ent)
         {
             foreach (var clause in SplitAnd(filter))
@@ -299,7 +302,9 @@ namespace ArcServerStub
             var eq = clause.IndexOf(" eq ", StringComparison.OrdinalIgnoreCase);
             var left = Text(ent, clause.Substring(0, eq).Trim());
             var right = clause.Substring(eq + 4).Trim();
-            return right.StartsWith("'") ? Names.Equal(left, Segment.Unquote(right)) : left == right;
+            if (right.StartsWith("'")) return Names.Equal(left, Segment.Unquote(right));
+            string code;
+            return left == right || (AttributeTypeCodes.TryGetValue(left, out code) && code == right);
         }
 
         private static string Text(Ent ent, string name)

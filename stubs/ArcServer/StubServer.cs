@@ -351,29 +351,37 @@ namespace ArcServerStub
             var responses = new JArray();
             foreach (JObject entry in (JArray)request.Json["requests"])
             {
-                var url = (string)entry["url"];
-                if (url.StartsWith("/api/v1/")) url = url.Substring(8);
-                var inner = new StubRequest { Method = (string)entry["method"] };
-                inner.SetUrl(url);
-                inner.Cookies = request.Cookies;
-                foreach (var header in (JObject)entry["headers"] ?? new JObject())
-                {
-                    inner.Headers[header.Key] = (string)header.Value;
-                }
-                var body = entry["body"];
-                if (body != null && body.Type != JTokenType.Null)
-                {
-                    inner.Body = Encoding.UTF8.GetBytes(body.Type == JTokenType.String ? (string)body : body.ToString(Formatting.None));
-                }
-
                 StubResponse answer;
-                try
+                var url = (string)entry["url"];
+                if (url.StartsWith("/api/v1/") && new Version(session.Instance.ProductVersion) >= new Version("12.2"))
                 {
-                    answer = new Tm1Routes(this, session, inner).Handle(inner.Path);
+                    // From 12.2 on the service has no /api/v1/ root inside a batch.
+                    answer = StubResponse.Error(404, "404", "No resource '" + url + "'");
                 }
-                catch (StubException ex)
+                else
                 {
-                    answer = StubResponse.Error(ex.Status, ex.Code, ex.Message);
+                    if (url.StartsWith("/api/v1/")) url = url.Substring(8);
+                    var inner = new StubRequest { Method = (string)entry["method"] };
+                    inner.SetUrl(url);
+                    inner.Cookies = request.Cookies;
+                    foreach (var header in (JObject)entry["headers"] ?? new JObject())
+                    {
+                        inner.Headers[header.Key] = (string)header.Value;
+                    }
+                    var body = entry["body"];
+                    if (body != null && body.Type != JTokenType.Null)
+                    {
+                        inner.Body = Encoding.UTF8.GetBytes(body.Type == JTokenType.String ? (string)body : body.ToString(Formatting.None));
+                    }
+
+                    try
+                    {
+                        answer = new Tm1Routes(this, session, inner).Handle(inner.Path);
+                    }
+                    catch (StubException ex)
+                    {
+                        answer = StubResponse.Error(ex.Status, ex.Code, ex.Message);
+                    }
                 }
 
                 JToken answerBody = JValue.CreateNull();

@@ -69,6 +69,12 @@ namespace ArcServerStub
                     return One(new Ent { ["Name"] = _session.User, ["FriendlyName"] = _session.User, ["Type"] = "User", ["IsActive"] = true, ["Enabled"] = true });
                 case "POST ExecuteMDX":
                     return ExecuteMdx();
+                case "GET Cellsets()":
+                    return One(CellsetEnt(FindCellset(Key(0))));
+                case "GET Cellsets()/Cells()/DrillthroughScripts":
+                    return List((List<Ent>)((Func<object>)CellEnts(FindCellset(Key(0)))[int.Parse(Key(1))]["DrillthroughScripts"])());
+                case "POST ExecuteMDXSetExpression":
+                    return One(AxisEnt(MdxReader.SetExpression(_instance, (string)_request.Json["MDX"]), 0));
                 case "DELETE Cellsets()":
                     if (!_server.Cellsets.Remove(Key(0))) throw new StubException(404, "Cellset '" + Key(0) + "' not found");
                     return StubResponse.Empty();
@@ -81,6 +87,13 @@ namespace ArcServerStub
                     return StubResponse.Empty();
             }
             throw new StubException(404, "Resource '" + resource + "' not found for " + _request.Method);
+        }
+
+        private Cellset FindCellset(string id)
+        {
+            Cellset cellset;
+            if (!_server.Cellsets.TryGetValue(id, out cellset)) throw new StubException(404, "Cellset '" + id + "' not found");
+            return cellset;
         }
 
         private StubResponse List(IEnumerable<Ent> items)
@@ -135,7 +148,31 @@ namespace ArcServerStub
                 ["Dimension"] = (Func<object>)(() => DimensionEnt(hierarchy.Dimension)),
                 ["DefaultMember"] = (Func<object>)(() => MemberEnt(new MemberRef { Hierarchy = hierarchy, Element = hierarchy.Default })),
                 ["Elements"] = (Func<object>)(() => hierarchy.Elements.Select(x => ElementEnt(hierarchy, x)).ToList()),
+                ["ElementAttributes"] = (Func<object>)(() => hierarchy.ElementAttributes.Select(x => new Ent { ["Name"] = x.Name, ["Type"] = x.Type }).ToList()),
+                ["Subsets"] = (Func<object>)(() => hierarchy.Subsets.Select(x => SubsetEnt(hierarchy, x)).ToList()),
+                ["PrivateSubsets"] = (Func<object>)(() => hierarchy.PrivateSubsets.Select(x => SubsetEnt(hierarchy, x)).ToList()),
             };
+        }
+
+        private Ent SubsetEnt(HierarchyModel hierarchy, SubsetModel subset)
+        {
+            return new Ent
+            {
+                ["Name"] = subset.Name,
+                ["UniqueName"] = "[" + hierarchy.Dimension.Name + "].[" + hierarchy.Name + "].[" + subset.Name + "]",
+                ["Expression"] = subset.Expression,
+                ["Alias"] = subset.Alias,
+                ["Hierarchy"] = (Func<object>)(() => HierarchyEnt(hierarchy)),
+                ["Elements"] = (Func<object>)(() => SubsetElements(hierarchy, subset).Select(x => ElementEnt(hierarchy, x)).ToList()),
+            };
+        }
+
+        // A dynamic subset is its expression evaluated now.
+        private IEnumerable<ElementModel> SubsetElements(HierarchyModel hierarchy, SubsetModel subset)
+        {
+            return subset.Expression == null
+                ? subset.Elements.Select(hierarchy.Element)
+                : MdxReader.SetExpression(_instance, subset.Expression).Select(x => x[0].Element);
         }
 
         private Ent ElementEnt(HierarchyModel hierarchy, ElementModel element)
@@ -168,6 +205,40 @@ namespace ArcServerStub
                 ["Element"] = (Func<object>)(() => ElementEnt(hierarchy, element)),
                 ["Parent"] = (Func<object>)(() => element.Parents.Count == 0 ? null : ElementEnt(hierarchy, element.Parents[0])),
                 ["Hierarchy"] = (Func<object>)(() => HierarchyEnt(hierarchy)),
+                ["Level"] = (Func<object>)(() => LevelEnt(hierarchy, hierarchy.Level(element))),
+                ["LocalizedAttributes"] = (Func<object>)(() => element.LocalizedAttributes.Select(x => new Ent { ["LocaleID"] = x.Key, ["Attributes"] = JObject.FromObject(x.Value) }).ToList()),
+            };
+        }
+
+        private static Ent LevelEnt(HierarchyModel hierarchy, int number)
+        {
+            var name = "Level" + number.ToString("000");
+            return new Ent
+            {
+                ["Number"] = number,
+                ["Name"] = name,
+                ["UniqueName"] = "[" + hierarchy.Dimension.Name + "].[" + hierarchy.Name + "].[" + name + "]",
+                ["Cardinality"] = hierarchy.Elements.Count(x => hierarchy.Level(x) == number),
+                ["Type"] = 0,
+            };
+        }
+
+        /// <summary>
+        /// One axis of a cellset, or the answer to a set expression; its hierarchies are those of
+        /// the first tuple.
+        /// </summary>
+        private Ent AxisEnt(List<List<MemberRef>> tuples, int ordinal)
+        {
+            return new Ent
+            {
+                ["Ordinal"] = ordinal,
+                ["Cardinality"] = tuples.Count,
+                ["Hierarchies"] = (Func<object>)(() => (tuples.FirstOrDefault() ?? new List<MemberRef>()).Select(x => HierarchyEnt(x.Hierarchy)).ToList()),
+                ["Tuples"] = (Func<object>)(() => tuples.Select((tuple, i) => new Ent
+                {
+                    ["Ordinal"] = i,
+                    ["Members"] = (Func<object>)(() => tuple.Select(MemberEnt).ToList()),
+                }).ToList()),
             };
         }
 
@@ -200,6 +271,7 @@ namespace ArcServerStub
             {
                 ["ID"] = cellset.ID,
                 ["Cube"] = (Func<object>)(() => CubeEnt(cellset.Query.Cube)),
+                ["Axes"] = (Func<object>)(() => cellset.Query.Axes.Select(AxisEnt).ToList()),
                 ["Cells"] = (Func<object>)(() => CellEnts(cellset)),
             };
         }
@@ -207,12 +279,20 @@ namespace ArcServerStub
         private List<Ent> CellEnts(Cellset cellset)
         {
             var cube = cellset.Query.Cube;
-            return cellset.Query.CellCoordinates().Select((coordinates, ordinal) => new Ent
+            return cellset.Query.CellCoordinates().Select((coordinates, ordinal) =>
             {
-                ["Ordinal"] = ordinal,
-                ["Value"] = cube.Value(coordinates, cellset.Sandbox),
-                ["Updateable"] = cube.IsUpdateable(coordinates) ? 0 : 1 << 28,
-                ["Annotated"] = false,
+                var picklist = coordinates.Select(x => x.Picklist).FirstOrDefault(x => x != null);
+                var scripts = coordinates.Any(x => x.IsConsolidated) ? new List<string>() : cube.Drillthrough;
+                return new Ent
+                {
+                    ["Ordinal"] = ordinal,
+                    ["Value"] = cube.Value(coordinates, cellset.Sandbox),
+                    ["Updateable"] = cube.IsUpdateable(coordinates) ? 0 : 1 << 28,
+                    ["Annotated"] = false,
+                    ["HasPicklist"] = picklist != null,
+                    ["PicklistValues"] = picklist,
+                    ["DrillthroughScripts"] = (Func<object>)(() => scripts.Select(x => new Ent { ["@odata.type"] = "#ibm.tm1.api.v1.DrillthroughScript", ["Name"] = x }).ToList()),
+                };
             }).ToList();
         }
 
