@@ -163,10 +163,20 @@ namespace ArcServerStub
 
         public ElementModel Element(string name)
         {
-            return Find(name) ?? throw new StubException(404, "Element '" + name + "' not found in hierarchy '" + Dimension.Name + ":" + Name + "'", "278");
+            return Find(name) ?? throw NotInCollection(name, "Element");
         }
 
         public ElementModel Default => Find(DefaultMember) ?? Elements.First();
+
+        public static StubException NotInCollection(string name, string type)
+        {
+            return new StubException(404, "'" + name + "' can not be found in collection of type '" + type + "'.", "278");
+        }
+
+        public SubsetModel Subset(string name, bool isPrivate)
+        {
+            return Names.Find(isPrivate ? PrivateSubsets : Subsets, x => x.Name, name) ?? throw NotInCollection(name, "Subset");
+        }
 
         public IEnumerable<ElementModel> ComponentsOf(ElementModel element)
         {
@@ -235,6 +245,26 @@ namespace ArcServerStub
         public List<string> Elements { get; set; } = new List<string>();
     }
 
+    /// <summary>
+    /// An MDX view when MDX is set; else a native view whose axes name public subsets.
+    /// </summary>
+    public class ViewModel
+    {
+        public string Name { get; set; }
+        public string MDX { get; set; }
+        public JObject Meta { get; set; }
+        public List<ViewAxisModel> Columns { get; set; } = new List<ViewAxisModel>();
+        public List<ViewAxisModel> Rows { get; set; } = new List<ViewAxisModel>();
+        public List<ViewAxisModel> Titles { get; set; } = new List<ViewAxisModel>();
+    }
+
+    public class ViewAxisModel
+    {
+        public string Dimension { get; set; }
+        public string Subset { get; set; }
+        public string Selected { get; set; }
+    }
+
     public class CubeModel
     {
         public string Name { get; set; }
@@ -251,6 +281,8 @@ namespace ArcServerStub
         /// Drill-through script names offered on every leaf cell.
         /// </summary>
         public List<string> Drillthrough { get; set; } = new List<string>();
+        public List<ViewModel> Views { get; set; } = new List<ViewModel>();
+        public List<ViewModel> PrivateViews { get; set; } = new List<ViewModel>();
 
         [JsonIgnore]
         public List<DimensionModel> DimensionModels { get; private set; }

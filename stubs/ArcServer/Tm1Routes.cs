@@ -54,8 +54,18 @@ namespace ArcServerStub
             _segments = Segment.Parse(resource);
             var route = _request.Method + " " + string.Join("/", _segments.Select(x => x.Key == null ? x.Name : x.Name + "()"));
 
+            if (route.Contains(" Dimensions()/Hierarchies()"))
+            {
+                return Hierarchy(route.Substring(route.IndexOf("Hierarchies()") + 13).Replace("PrivateSubsets", "Subsets"));
+            }
+
             switch (route)
             {
+                case "GET Cubes()/Views":
+                case "GET Cubes()/PrivateViews":
+                case "GET Cubes()/Views()":
+                case "GET Cubes()/PrivateViews()":
+                    return Views(_instance.Cube(Key(0)), _segments[1].Name == "PrivateViews", Key(1));
                 case "GET Configuration":
                     return StubResponse.Json(QueryNode.FromQuery(_request.Query).Shape(ToEnt(_instance.Configuration)));
                 case "GET Cubes":

@@ -2994,7 +2994,7 @@ namespace Pelbedex.TM1.API
                 // their message.
                 if (res.StatusCode >= HttpStatusCode.BadRequest)
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject<Error>(res.Content).Message;
+                    return ErrorFromResponse(res).Message;
                 }
 
                 return null;
@@ -3020,7 +3020,7 @@ namespace Pelbedex.TM1.API
 
                 if (res.StatusCode >= HttpStatusCode.BadRequest)
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject<Error>(res.Content).Message;
+                    return ErrorFromResponse(res).Message;
                 }
 
                 return null;
@@ -3047,7 +3047,7 @@ namespace Pelbedex.TM1.API
 
                 if (res.StatusCode >= HttpStatusCode.BadRequest)
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject<Error>(res.Content).Message;
+                    return ErrorFromResponse(res).Message;
                 }
 
                 return null;
