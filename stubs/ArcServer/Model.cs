@@ -72,6 +72,25 @@ namespace ArcServerStub
         public Dictionary<string, string> Users { get; set; } = new Dictionary<string, string>();
         public List<DimensionModel> Dimensions { get; set; } = new List<DimensionModel>();
         public List<CubeModel> Cubes { get; set; } = new List<CubeModel>();
+        public List<ProcessModel> Processes { get; set; } = new List<ProcessModel>();
+        public List<string> Sandboxes { get; set; } = new List<string>();
+        public List<AnnotationModel> Annotations { get; set; } = new List<AnnotationModel>();
+        /// <summary>
+        /// Cubes registered as values of the }Cubes application-context facet; annotations need it.
+        /// </summary>
+        public List<string> AnnotationCubes { get; set; } = new List<string>();
+        /// <summary>
+        /// The Applications folder.
+        /// </summary>
+        public ContentModel Applications { get; set; } = new ContentModel { ID = "Applications", Name = "Applications" };
+
+        /// <summary>
+        /// Error log files written by processes that did not complete, by file name.
+        /// </summary>
+        [JsonIgnore]
+        public Dictionary<string, string> ErrorLogs { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public bool IsV12 => new Version(ProductVersion).Major >= 12;
 
         public string ProductVersion => (string)Configuration?["ProductVersion"];
 
@@ -96,6 +115,53 @@ namespace ArcServerStub
         {
             return Names.Find(Cubes, x => x.Name, name) ?? throw new StubException(404, "Cube '" + name + "' not found", "278");
         }
+    }
+
+    /// <summary>
+    /// A TI process run plainly: with Abort set it aborts and logs that text; else it writes Value
+    /// into the cell of Cube at Elements. "{name}" in these texts stands for a parameter's value.
+    /// </summary>
+    public class ProcessModel
+    {
+        public string Name { get; set; }
+        public List<JObject> Parameters { get; set; } = new List<JObject>();
+        public string Abort { get; set; }
+        public string Cube { get; set; }
+        public List<string> Elements { get; set; } = new List<string>();
+        public string Value { get; set; }
+    }
+
+    public class AnnotationModel
+    {
+        public string ID { get; set; }
+        public string Cube { get; set; }
+        /// <summary>
+        /// The annotated cell's element names, in dimension order.
+        /// </summary>
+        public List<string> Elements { get; set; } = new List<string>();
+        public string Comment { get; set; }
+        public string Creator { get; set; }
+        public string Created { get; set; }
+        public string LastUpdatedBy { get; set; }
+        public string LastUpdated { get; set; }
+    }
+
+    /// <summary>
+    /// A folder (with Contents and PrivateContents) or, with Data set, a document.
+    /// </summary>
+    public class ContentModel
+    {
+        public string ID { get; set; }
+        public string Name { get; set; }
+        /// <summary>
+        /// A document's bytes, base64 in the model file.
+        /// </summary>
+        public byte[] Data { get; set; }
+        public DateTime LastUpdated { get; set; } = DateTime.UtcNow;
+        public List<ContentModel> Contents { get; set; } = new List<ContentModel>();
+        public List<ContentModel> PrivateContents { get; set; } = new List<ContentModel>();
+
+        public bool IsDocument => Data != null;
     }
 
     public class DimensionModel : HierarchyModel
@@ -374,6 +440,17 @@ namespace ArcServerStub
             }
 
             Layer(sandbox ?? "")[string.Join("|", coordinates.Select(x => x.Name))] = value;
+            LastDataUpdate = DateTime.UtcNow;
+        }
+
+        // Applies a sandbox's values over the target layer ("" for base) and empties the sandbox.
+        public void Merge(string sandbox, string target)
+        {
+            foreach (var value in Layer(sandbox))
+            {
+                Layer(target)[value.Key] = value.Value;
+            }
+            Layer(sandbox).Clear();
             LastDataUpdate = DateTime.UtcNow;
         }
 

@@ -96,7 +96,7 @@ namespace ArcServerStub
                     Update(_instance.Cube(Segment.Parse((string)body["Cube@odata.bind"])[0].Key), body);
                     return StubResponse.Empty();
             }
-            throw new StubException(404, "Resource '" + resource + "' not found for " + _request.Method);
+            return Objects(route) ?? throw new StubException(404, "Resource '" + resource + "' not found for " + _request.Method);
         }
 
         private Cellset FindCellset(string id)
@@ -298,7 +298,7 @@ namespace ArcServerStub
                     ["Ordinal"] = ordinal,
                     ["Value"] = cube.Value(coordinates, cellset.Sandbox),
                     ["Updateable"] = cube.IsUpdateable(coordinates) ? 0 : 1 << 28,
-                    ["Annotated"] = false,
+                    ["Annotated"] = IsAnnotated(cube, coordinates),
                     ["HasPicklist"] = picklist != null,
                     ["PicklistValues"] = picklist,
                     ["DrillthroughScripts"] = (Func<object>)(() => scripts.Select(x => new Ent { ["@odata.type"] = "#ibm.tm1.api.v1.DrillthroughScript", ["Name"] = x }).ToList()),
