@@ -17,6 +17,14 @@ namespace ArcServerStub
     public class Model
     {
         public JObject Settings { get; set; }
+        /// <summary>
+        /// Pulse's server groups and their services, as _pulse/api/setting/ lists them.
+        /// </summary>
+        public JArray PulseSettings { get; set; } = new JArray();
+        /// <summary>
+        /// The MCP servers Arc offers: Name, DisplayName and the ApiKey a connect must give.
+        /// </summary>
+        public List<JObject> McpServers { get; set; } = new List<JObject>();
         public List<InstanceModel> Instances { get; set; } = new List<InstanceModel>();
 
         public static Model Load(string json)

@@ -109,6 +109,11 @@ namespace ArcServerStub
         /// Cellsets kept until deleted.
         /// </summary>
         public Dictionary<string, Cellset> Cellsets { get; } = new Dictionary<string, Cellset>();
+
+        /// <summary>
+        /// MCP sessions by bearer token, with the servers each has connected.
+        /// </summary>
+        public Dictionary<string, HashSet<string>> McpSessions { get; } = new Dictionary<string, HashSet<string>>();
         private int _counter;
 
         public StubServer(Model model)
