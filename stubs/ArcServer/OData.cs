@@ -24,24 +24,7 @@ namespace ArcServerStub
 
         public static List<Segment> Parse(string path)
         {
-            var segments = new List<Segment>();
-            var current = new StringBuilder();
-            var inQuote = false;
-            var depth = 0;
-            foreach (var c in path)
-            {
-                if (c == '\'') inQuote = !inQuote;
-                if (!inQuote && c == '(') depth++;
-                if (!inQuote && c == ')') depth--;
-                if (c == '/' && !inQuote && depth == 0)
-                {
-                    if (current.Length > 0) segments.Add(ParseOne(current.ToString()));
-                    current.Clear();
-                }
-                else current.Append(c);
-            }
-            if (current.Length > 0) segments.Add(ParseOne(current.ToString()));
-            return segments;
+            return SplitTop(path, '/').Where(x => x.Length > 0).Select(ParseOne).ToList();
         }
 
         private static Segment ParseOne(string text)

@@ -79,11 +79,17 @@ namespace Pelbedex.TM1.Tests
         {
             var instance = _stub.Login();
 
-            var result = instance.GetCellProperties(instance.BuildMDX("Budget", "East", "Amount")).Result;
+            var mdx = instance.BuildMDX("Budget", "East", "Amount");
+            var result = instance.GetCellProperties(mdx).Result;
             Assert.Equal("Detail", result.Cells[0].DrillthroughScripts.Single().Name);
 
             var scripts = instance.ExecuteMDXDrillThrough("Cellsets('" + result.ID + "')/Cells(0)/DrillthroughScripts").Result;
             Assert.Equal("Detail", scripts.Single().Name);
+
+            instance.Sandbox = "Trial";
+            instance.UpdateCubeCell(ArcStub.Cell(instance, "Budget", 50, "East", "Amount")).Wait();
+            Assert.Equal(50d, instance.GetCellProperties(mdx).Result.Cells[0].Value);
+            Assert.Equal(3L, instance.GetCellProperties(mdx, true).Result.Cells[0].Value);
         }
 
         [Fact]
@@ -128,12 +134,16 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal("Eastern", instance.ExecuteMDXSetExpressionNoLimit("{[Region].[East]}").Result.Tuples[0].Members[0].Attributes["Caption"]);
             Assert.Equal("Consolidated", instance.ExecuteMDXSetExpressionActiveForm("{[Region].[All]}").Result.Tuples[0].Members[0].Element.Type);
 
+            var ex = Assert.ThrowsAny<Exception>(() => instance.ExecuteMDXSetExpression("{[Region].[Nowhere]}").Wait());
+            Assert.Contains("Nowhere", ex.InnerException.Message);
+
+            _stub.Settings.UseBatchRequests = true;
+            Assert.Equal("Ost", instance.ExecuteMDXSetExpression("{[Region].[East]}", 0, true).Result.Tuples[0].Members[0].LocalizedAttributes[0].Attributes["Caption"]);
+
             var batch = instance.ExecuteMDXSetExpressionsBatch(new[] { "{[Region].[East]}", "[Region].[Region].Members" }, true).Result;
             Assert.Equal(new[] { 1, 3 }, batch.responses.Select(x => x.body.Cardinality));
             Assert.Equal("Leaves", batch.responses[0].body.Hierarchies[0].Subsets[0].Name);
 
-            var ex = Assert.ThrowsAny<Exception>(() => instance.ExecuteMDXSetExpression("{[Region].[Nowhere]}").Wait());
-            Assert.Contains("Nowhere", ex.InnerException.Message);
         }
 
         [Fact]
