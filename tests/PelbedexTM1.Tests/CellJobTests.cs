@@ -143,7 +143,6 @@ namespace Pelbedex.TM1.Tests
             var batch = instance.ExecuteMDXSetExpressionsBatch(new[] { "{[Region].[East]}", "[Region].[Region].Members" }, true).Result;
             Assert.Equal(new[] { 1, 3 }, batch.responses.Select(x => x.body.Cardinality));
             Assert.Equal("Leaves", batch.responses[0].body.Hierarchies[0].Subsets[0].Name);
-
         }
 
         [Fact]
