@@ -414,7 +414,7 @@ namespace Pelbedex.TM1.API
 
         /// <summary>
         /// Static, so every Instance sends the same host details. SessionContextHeader reads it on
-        /// every direct request, so it must be set before the first call.
+        /// every direct request; it starts empty, and the add-in fills in the Excel fields.
         /// </summary>
         public static ExcelInfo ExcelInfo { get; set; } = new ExcelInfo();
 
