@@ -70,8 +70,6 @@ namespace ArcServerStub
                     return StubResponse.Json(QueryNode.FromQuery(_request.Query).Shape(ToEnt(_instance.Configuration)));
                 case "GET Cubes":
                     return List(_instance.Cubes.Select(CubeEnt));
-                case "GET Cubes()":
-                    return One(CubeEnt(_instance.Cube(Key(0))));
                 case "POST ActiveSession/tm1.Close":
                     _server.EndSession(_session);
                     return StubResponse.Empty();
