@@ -25,7 +25,7 @@ namespace Pelbedex.TM1.UI
     {
         private static ILogger _logger = LogManager.GetCurrentClassLogger();
 
-        public const string SettingsFileName = "desktop.settings.yml";
+        private const string SettingsFileName = "desktop.settings.yml";
 
         private readonly Dispatcher _dispatcher;
         private Splash _splash;

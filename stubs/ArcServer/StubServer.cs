@@ -241,7 +241,7 @@ namespace ArcServerStub
 
                 if (request.Header("Prefer") == "respond-async")
                 {
-                    return Accept(Tm1(session, request, resource), request, instance);
+                    return Accept(Tm1(session, request, resource), instance);
                 }
                 return Tm1(session, request, resource);
             }
@@ -273,7 +273,7 @@ namespace ArcServerStub
         }
 
         // Runs the request now and keeps its answer for the _async link polled next.
-        private StubResponse Accept(StubResponse result, StubRequest request, InstanceModel instance)
+        private StubResponse Accept(StubResponse result, InstanceModel instance)
         {
             var id = NewId("async");
             _asyncResults[id] = result;
