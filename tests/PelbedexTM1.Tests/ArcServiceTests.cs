@@ -52,7 +52,7 @@ namespace Pelbedex.TM1.Tests
         {
             // Plan is listed both by its connection and by its admin host.
             Assert.Contains("Plan", Load(Hide(false, "http://tm1:1001"), true).Keys);
-            Assert.Equal(new[] { "New", "Old" }, Load(Hide(true, "http://tm1:1001"), true).Keys.OrderBy(x => x));
+            Assert.Equal(new[] { "New Plan", "Old" }, Load(Hide(true, "http://tm1:1001"), true).Keys.OrderBy(x => x));
         }
 
         [Fact]
@@ -74,6 +74,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(1, Instances.LoggedInCount());
             Assert.Same(plan, Instances.GetLoggedInInstances().Single());
             Assert.Same(plan, Instances.FromUrl("http://arc/#/instance/plan/cube"));
+            Assert.Same(Instances.Current["New Plan"], Instances.FromUrl("http://arc/#/instance/New Plan/cube"));
 
             Assert.DoesNotContain("Plan", Load(Hide(true, "http://tm1:1001")).Keys);
             var back = Load(null)["Plan"];

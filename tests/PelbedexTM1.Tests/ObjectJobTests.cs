@@ -132,7 +132,7 @@ namespace Pelbedex.TM1.Tests
         [Fact]
         public void DocumentIdsFollowTheServerVersion()
         {
-            var v12 = _stub.Login("New");
+            var v12 = _stub.Login("New Plan");
 
             Assert.Equal("Sheet.blob", _plan.ApplicationDocumentId("Sheet"));
             Assert.Equal("Sheet", v12.ApplicationDocumentId("Sheet"));

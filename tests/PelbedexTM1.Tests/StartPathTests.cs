@@ -19,7 +19,7 @@ namespace Pelbedex.TM1.Tests
         {
             var instances = _stub.Load();
 
-            Assert.Equal(new[] { "New", "Old", "Plan" }, instances.Keys.OrderBy(x => x).ToArray());
+            Assert.Equal(new[] { "New Plan", "Old", "Plan" }, instances.Keys.OrderBy(x => x).ToArray());
             Assert.Equal(_stub.Server.Url, instances["plan"].BaseUrl);
             Assert.False(Instances.IsLoggedIn());
         }
