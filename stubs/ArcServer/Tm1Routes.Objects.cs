@@ -31,6 +31,7 @@ namespace ArcServerStub
                     return List(_instance.Sandboxes.Select(x => new Ent { ["Name"] = x, ["IsLoaded"] = true, ["IsActive"] = false, ["IsQueued"] = false, ["IncludeInSandboxDimension"] = true }));
                 case "POST Sandboxes":
                     var name = (string)_request.Json["Name"];
+                    if (string.IsNullOrWhiteSpace(name)) throw new StubException(400, "A sandbox needs a name");
                     if (_instance.Sandboxes.Any(x => Names.Equal(x, name))) throw new StubException(400, "Sandbox '" + name + "' already exists");
                     _instance.Sandboxes.Add(name);
                     return StubResponse.Empty(201);
@@ -107,7 +108,7 @@ namespace ArcServerStub
         private Ent Execute(ProcessModel process)
         {
             var values = process.Parameters.ToDictionary(x => (string)x["Name"], x => (string)x["Value"], StringComparer.OrdinalIgnoreCase);
-            foreach (var parameter in (JArray)_request.Json["Parameters"] ?? new JArray())
+            foreach (var parameter in _request.Json["Parameters"] as JArray ?? new JArray())
             {
                 values[(string)parameter["Name"]] = (string)parameter["Value"];
             }

@@ -40,7 +40,7 @@ namespace ArcServerStub
             get
             {
                 string sandbox;
-                return _request.Query.TryGetValue("!sandbox", out sandbox) ? sandbox : null;
+                return _request.Query.TryGetValue("!sandbox", out sandbox) ? FindSandbox(sandbox) : null;
             }
         }
 
@@ -91,7 +91,7 @@ namespace ArcServerStub
                     return StubResponse.Empty();
                 case "POST Update":
                     var body = _request.Json;
-                    Update(_instance.Cube(Segment.Parse((string)body["Cube@odata.bind"])[0].Key), body);
+                    Update(_instance.Cube(Segment.Parse(Uri.UnescapeDataString((string)body["Cube@odata.bind"]))[0].Key), body);
                     return StubResponse.Empty();
             }
             return Objects(route) ?? throw new StubException(404, "Resource '" + resource + "' not found for " + _request.Method);
@@ -304,7 +304,7 @@ namespace ArcServerStub
             }).ToList();
         }
 
-        // Writes one value into every cell of the body, each given as element binds.
+        // Writes one value into every cell of the body, each given as element binds, percent-encoded or not.
         private void Update(CubeModel cube, JObject body)
         {
             foreach (var cell in (JArray)body["Cells"])
@@ -312,7 +312,7 @@ namespace ArcServerStub
                 var elements = cube.DimensionModels.Select(x => (string)null).ToArray();
                 foreach (var bind in cell["Tuple@odata.bind"])
                 {
-                    var path = Segment.Parse((string)bind);
+                    var path = Segment.Parse(Uri.UnescapeDataString((string)bind));
                     var dimension = _instance.Dimension(path[0].Key);
                     var index = cube.DimensionModels.IndexOf(dimension);
                     if (index < 0) throw new StubException(400, "Dimension '" + dimension.Name + "' is not in cube '" + cube.Name + "'");

@@ -86,7 +86,7 @@ namespace Pelbedex.TM1.Tests
             var scripts = instance.ExecuteMDXDrillThrough("Cellsets('" + result.ID + "')/Cells(0)/DrillthroughScripts").Result;
             Assert.Equal("Detail", scripts.Single().Name);
 
-            instance.Sandbox = "Trial";
+            instance.Sandbox = "Draft";
             instance.UpdateCubeCell(ArcStub.Cell(instance, "Budget", 50, "East", "Amount")).Wait();
             Assert.Equal(50d, instance.GetCellProperties(mdx).Result.Cells[0].Value);
             Assert.Equal(3L, instance.GetCellProperties(mdx, true).Result.Cells[0].Value);
@@ -178,9 +178,11 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(10d, ArcStub.Read(plan, "Budget", "All", "Amount"));
 
             // From 12.2 on the entries' URLs are relative.
-            var fresh = _stub.Login("New");
-            Assert.Equal(204, fresh.BatchUpdateCubeCells<object>(new List<IDB> { ArcStub.Cell(fresh, "Stock", 5, "B") }).Result.responses[0].status);
-            Assert.Equal(5d, ArcStub.Read(fresh, "Stock", "B"));
+            var fresh = _stub.Login("New Plan");
+            Assert.Equal(204, fresh.BatchUpdateCubeCells<object>(new List<IDB> { ArcStub.Cell(fresh, "Stock", 5, "B Side") }).Result.responses[0].status);
+            Assert.Equal(5d, ArcStub.Read(fresh, "Stock", "B Side"));
+            fresh.UpdateCubeCell(ArcStub.Cell(fresh, "Stock", 6, "B Side")).Wait();
+            Assert.Equal(6d, ArcStub.Read(fresh, "Stock", "B Side"));
         }
 
         [Fact]
@@ -188,12 +190,15 @@ namespace Pelbedex.TM1.Tests
         {
             var instance = _stub.Login();
 
-            instance.Sandbox = "Trial";
+            instance.Sandbox = "Draft";
             instance.UpdateCubeCell(ArcStub.Cell(instance, "Budget", 50, "East", "Amount")).Wait();
             Assert.Equal(50d, ArcStub.Read(instance, "Budget", "East", "Amount"));
 
             instance.Sandbox = "[Base]";
             Assert.Equal(3d, ArcStub.Read(instance, "Budget", "East", "Amount"));
+
+            instance.Sandbox = "Ghost";
+            Assert.ThrowsAny<Exception>(() => instance.UpdateCubeCell(ArcStub.Cell(instance, "Budget", 1, "East", "Amount")).Wait());
         }
     }
 }
