@@ -33,7 +33,7 @@ namespace Pelbedex.TM1
         private static ILogger _logger = LogManager.GetCurrentClassLogger();
 
         // Default local (embedded cube4 server) port.
-        private const int DefaultLocalPortNo = 7070;
+        public const int DefaultLocalPortNo = 7070;
         private static readonly string DefaultEmbeddedServerUrl = "http://localhost:" + DefaultLocalPortNo;
 
         /// <summary>

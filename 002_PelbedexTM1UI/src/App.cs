@@ -2,8 +2,9 @@
  * Starts and owns the add-in's windows. The add-in creates one App on its UI thread and calls it
  * through IApp, possibly from its own threads: every member that touches a window runs on the
  * App's dispatcher. The App loads and saves desktop.settings.yml in AppDataPath (beside the
- * overrides files), keeps one Server Explorer, one Subset Editor and one pooled SSO window, and
- * raises the browser views' events to the add-in. While ReloadBrowsers runs the windows skip
+ * overrides files); in remote-only mode a load without a valid remote Arc URL throws
+ * RemoteArcUrlMissingException. It keeps one Server Explorer, one Subset Editor and one pooled
+ * SSO window, and raises the browser views' events to the add-in. While ReloadBrowsers runs the windows skip
  * disposing their views, so the App disposes them; while Dispose runs the windows really close.
  */
 using NLog;
@@ -112,6 +113,14 @@ namespace Pelbedex.TM1.UI
         {
             var settings = Pelbedex.TM1.Settings.Open(SettingsPath);
             settings.ApplyLogLevel();
+            if (IsRemoteOnly)
+            {
+                settings.ApplyRemoteOnly();
+                if (!Pelbedex.TM1.Settings.IsValidArcUrl(settings.Url))
+                {
+                    throw new RemoteArcUrlMissingException("Remote-only mode needs a remote Arc URL in the settings.");
+                }
+            }
             Use(settings);
             return settings;
         }
@@ -122,10 +131,11 @@ namespace Pelbedex.TM1.UI
             Use(settings);
         }
 
-        // The Arc URL the windows open: the remote one, or the local Arc on its port.
+        // The Arc URL the windows open: the remote one, or the local Arc on its port (7070 when
+        // none is set).
         private void Use(Pelbedex.TM1.Settings settings)
         {
-            settings.UrlInUse = settings.IsRemoteUrl ? settings.Url : "http://localhost:" + settings.LocalPortNo;
+            settings.UrlInUse = settings.IsRemoteUrl ? settings.Url : "http://localhost:" + (settings.LocalPortNo > 0 ? settings.LocalPortNo : Pelbedex.TM1.Settings.DefaultLocalPortNo);
             Settings = settings;
         }
 
@@ -157,6 +167,7 @@ namespace Pelbedex.TM1.UI
             if (_serverExplorer == null)
             {
                 _serverExplorer = new ServerExplorer(this);
+                _serverExplorer.Closed += (sender, e) => _serverExplorer = null;
             }
             return _serverExplorer;
         }
@@ -260,6 +271,8 @@ namespace Pelbedex.TM1.UI
                 {
                     _ssoWindow = new Browser(this, true);
                 }
+                SSODiagnostics.LogWindowsIdentity();
+                SSODiagnostics.LogSystemProxy(url);
                 _ssoWindow.Show(url);
             });
         }
