@@ -4,8 +4,9 @@
  * App's dispatcher. The App loads and saves desktop.settings.yml in AppDataPath (beside the
  * overrides files); in remote-only mode a load without a valid remote Arc URL throws
  * RemoteArcUrlMissingException. It keeps one Server Explorer, one Subset Editor and one pooled
- * SSO window, and raises the browser views' events to the add-in. While ReloadBrowsers runs the windows skip
- * disposing their views, so the App disposes them; while Dispose runs the windows really close.
+ * SSO window, and raises the browser views' events to the add-in. While ReloadBrowsers runs the
+ * windows skip disposing their views, so the App disposes them; while Dispose runs the windows
+ * really close.
  */
 using NLog;
 using Pelbedex.TM1.API;

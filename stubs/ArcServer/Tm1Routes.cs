@@ -304,7 +304,8 @@ namespace ArcServerStub
             }).ToList();
         }
 
-        // Writes one value into every cell of the body, each given as element binds, percent-encoded or not.
+        // Writes one value into every cell of the body, each given as element binds, percent-encoded
+        // or not.
         private void Update(CubeModel cube, JObject body)
         {
             foreach (var cell in (JArray)body["Cells"])

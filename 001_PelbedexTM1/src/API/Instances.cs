@@ -534,8 +534,8 @@ namespace Pelbedex.TM1.API
         /// <summary>
         /// Takes the instance name from the third '/'-separated piece of the URL fragment, where
         /// the '#' piece is the first. For "#/x/Sales/y" the pieces are "#", "x", "Sales", "y", so
-        /// "Sales" is looked up, percent-decoded, with case ignored. Returns null for an unparsable URL, a fragment
-        /// with fewer than three pieces, or an unknown name.
+        /// "Sales" is looked up, percent-decoded, with case ignored. Returns null for an unparsable
+        /// URL, a fragment with fewer than three pieces, or an unknown name.
         /// </summary>
         public static Instance FromUrl(string url)
         {
