@@ -39,9 +39,14 @@ namespace ArcServerStub
             return new Segment { Name = text.Substring(0, open), Key = inner };
         }
 
+        /// <summary>
+        /// A quote inside the literal must be doubled, as TM1 requires; a lone one is refused.
+        /// </summary>
         public static string Unquote(string quoted)
         {
-            return quoted.Substring(1, quoted.Length - 2).Replace("''", "'");
+            var inner = quoted.Substring(1, quoted.Length - 2);
+            if (inner.Replace("''", "").Contains("'")) throw new StubException(400, "Syntax error in the literal " + quoted, "278");
+            return inner.Replace("''", "'");
         }
 
         /// <summary>

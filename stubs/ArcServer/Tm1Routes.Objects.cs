@@ -40,7 +40,7 @@ namespace ArcServerStub
                     foreach (var cube in _instance.Cubes) cube.Layer(Key(0)).Clear();
                     return StubResponse.Empty();
                 case "POST Sandboxes()/tm1.Merge":
-                    var target = Segment.Parse((string)_request.Json["Target@odata.bind"])[0].Key;
+                    var target = Segment.Parse(Uri.UnescapeDataString((string)_request.Json["Target@odata.bind"]))[0].Key;
                     MergeSandbox(Key(0), target == "[Base]" ? "" : FindSandbox(target));
                     return StubResponse.Empty();
                 case "POST Sandboxes()/tm1.DiscardChanges":
@@ -179,7 +179,7 @@ namespace ArcServerStub
             var elements = cube.DimensionModels.Select(x => (string)null).ToArray();
             foreach (var bind in body["DimensionalContext@odata.bind"])
             {
-                var path = Segment.Parse((string)bind);
+                var path = Segment.Parse(Uri.UnescapeDataString((string)bind));
                 var dimension = _instance.Dimension(path[0].Key);
                 elements[cube.DimensionModels.IndexOf(dimension)] = dimension.Hierarchy(path[1].Key).Element(path[2].Key).Name;
             }

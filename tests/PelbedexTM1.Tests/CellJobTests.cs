@@ -10,6 +10,8 @@ namespace Pelbedex.TM1.Tests
     public class CellJobTests : IDisposable
     {
         private const string RowsMdx = "SELECT {[Measure].[Amount]} ON 0, {[Region].[All].Children} ON 1 FROM [Budget]";
+        // The v12 instance's element, with the quotes that names may hold.
+        private const string BSide = "B's \"Side\"";
 
         private readonly ArcStub _stub = new ArcStub();
 
@@ -143,6 +145,7 @@ namespace Pelbedex.TM1.Tests
             var batch = instance.ExecuteMDXSetExpressionsBatch(new[] { "{[Region].[East]}", "[Region].[Region].Members" }, true).Result;
             Assert.Equal(new[] { 1, 3 }, batch.responses.Select(x => x.body.Cardinality));
             Assert.Equal("Leaves", batch.responses[0].body.Hierarchies[0].Subsets[0].Name);
+            Assert.Equal(1, _stub.Login("New Plan").ExecuteMDXSetExpressionsBatch(new[] { "{[Item].[" + BSide + "]}" }, false).Result.responses[0].body.Cardinality);
         }
 
         [Fact]
@@ -160,6 +163,10 @@ namespace Pelbedex.TM1.Tests
                 Value = "1"
             }).Wait();
             Assert.Equal(11d, ArcStub.Read(instance, "Budget", "All", "Amount"));
+
+            var fresh = _stub.Login("New Plan");
+            fresh.UpdateCubeCells(new List<IDB> { ArcStub.Cell(fresh, "Stock", null, BSide) }, "8").Wait();
+            Assert.Equal(8d, ArcStub.Read(fresh, "Stock", BSide));
         }
 
         [Fact]
@@ -177,12 +184,16 @@ namespace Pelbedex.TM1.Tests
             Assert.Contains("Nowhere", responses[1].body.error.message);
             Assert.Equal(10d, ArcStub.Read(plan, "Budget", "All", "Amount"));
 
+            // A queued write that the server refuses fails its caller.
+            _stub.Settings.UseBatchRequests = true;
+            Assert.ThrowsAny<Exception>(() => plan.UpdateCubeCell(ArcStub.Cell(plan, "Budget", 1, "Nowhere", "Amount"), true).Wait());
+
             // From 12.2 on the entries' URLs are relative.
             var fresh = _stub.Login("New Plan");
-            Assert.Equal(204, fresh.BatchUpdateCubeCells<object>(new List<IDB> { ArcStub.Cell(fresh, "Stock", 5, "B Side") }).Result.responses[0].status);
-            Assert.Equal(5d, ArcStub.Read(fresh, "Stock", "B Side"));
-            fresh.UpdateCubeCell(ArcStub.Cell(fresh, "Stock", 6, "B Side")).Wait();
-            Assert.Equal(6d, ArcStub.Read(fresh, "Stock", "B Side"));
+            Assert.Equal(204, fresh.BatchUpdateCubeCells<object>(new List<IDB> { ArcStub.Cell(fresh, "Stock", 5, BSide) }).Result.responses[0].status);
+            Assert.Equal(5d, ArcStub.Read(fresh, "Stock", BSide));
+            fresh.UpdateCubeCell(ArcStub.Cell(fresh, "Stock", 6, BSide)).Wait();
+            Assert.Equal(6d, ArcStub.Read(fresh, "Stock", BSide));
         }
 
         [Fact]

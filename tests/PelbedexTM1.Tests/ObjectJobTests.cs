@@ -86,6 +86,11 @@ namespace Pelbedex.TM1.Tests
             _plan.DeleteCellAnnotation(created.ID).Wait();
             Assert.ThrowsAny<Exception>(() => _plan.GetCellAnnotations(cell).Wait());
             Assert.Equal("checked", _plan.GetCellAnnotations(ArcStub.Cell(_plan, "Budget", null, "West", "Amount")).Result.Single().CommentValue);
+
+            var v12 = _stub.Login("New Plan");
+            var quoted = ArcStub.Cell(v12, "Stock", null, "B's \"Side\"");
+            v12.CreateCellAnnotation(quoted, "quoted").Wait();
+            Assert.Equal("quoted", v12.GetCellAnnotations(quoted).Result.Single().CommentValue);
         }
 
         [Fact]
@@ -102,6 +107,8 @@ namespace Pelbedex.TM1.Tests
             _plan.DownloadApplication(Report, file);
             Assert.Equal("hello", File.ReadAllText(file));
             _plan.Download(_stub.Server.Url + "/Plan/" + Report + "/Document/Content", file);
+            Assert.Equal("hello", File.ReadAllText(file));
+            Assert.Throws<APIException>(() => _plan.DownloadApplication(Report.Replace("Report.blob", "Gone.blob"), file));
             Assert.Equal("hello", File.ReadAllText(file));
             File.Delete(file);
         }

@@ -79,15 +79,16 @@ namespace Pelbedex.TM1.API
 
         public Task<IRestResponse> QueueRequest(RestRequest request)
         {
-            // Restart the flush window before enqueuing, so a burst of calls keeps pushing the
-            // flush back until the burst ends.
-            Reset();
-
             // The returned task completes when ExecuteBatch or ProcessBatchResponse calls
             // SetResult on this wrapper. It does not go through ResponseCheck, so a failed
             // sub-request arrives as a response with an error status, not as an exception.
             var task = new WrappedRestRequest(request);
             this._queue.Enqueue(task);
+
+            // Restart the flush window after enqueuing, so a burst of calls keeps pushing the
+            // flush back until the burst ends, and a ProcessQueue that found the queue empty and
+            // stopped the timer meanwhile is followed by this start.
+            Reset();
             return task.TaskCompletionSource.Task;
         }
 
@@ -99,9 +100,9 @@ namespace Pelbedex.TM1.API
         {
             var batch = new List<WrappedRestRequest>();
 
-            // TryDequeue is evaluated before the size check, so the loop keeps taking items until
-            // the queue is empty or the batch holds 1000.
-            while (this._queue.TryDequeue(out var request) && batch.Count < 1000)
+            // The size check is evaluated before TryDequeue, so the loop keeps taking items until
+            // the queue is empty or the batch holds 1000, and no item is taken and then dropped.
+            while (batch.Count < 1000 && this._queue.TryDequeue(out var request))
             {
                 batch.Add(request);
             }
@@ -116,10 +117,13 @@ namespace Pelbedex.TM1.API
 
             // Requests left in the queue go out on the next tick. An empty queue stops the timer
             // until the next QueueRequest starts it again.
-            if (this._queue.Count > 0)
-                this._timer.Start();
-            else
-                Stop();
+            lock (_timerLock)
+            {
+                if (this._queue.Count > 0)
+                    this._timer.Start();
+                else
+                    Stop();
+            }
         }
 
         /// <summary>
@@ -1432,7 +1436,7 @@ namespace Pelbedex.TM1.API
 
             try
             {
-                var req = new RestRequest("Cubes('" + dbFormula.Cube + "')/tm1.Update", Method.POST);
+                var req = new RestRequest("Cubes('" + MemberHelper.EscapeURLName(dbFormula.Cube) + "')/tm1.Update", Method.POST);
                 if (Sandbox != "[Base]" && !string.IsNullOrEmpty(Sandbox))
                 {
                     req.AddQueryParameter("!sandbox", Sandbox);
@@ -1448,9 +1452,9 @@ namespace Pelbedex.TM1.API
                 }
                 // The body is pre-serialized JSON passed as a raw body parameter.
                 req.AddParameter("application/json", data,ParameterType.RequestBody);
-                // When batch is true the returned response is not checked here, so a failed queued
-                // write completes without an exception.
-                await ExecuteAsync(req, batch);
+                // A queued write comes back unchecked, so its error status is raised here.
+                var res = await ExecuteAsync(req, batch);
+                if ((int)res.StatusCode >= 400) throw new APIException((int)res.StatusCode, res.Content);
             }
             catch (APIException exc)
             {
@@ -1481,7 +1485,7 @@ namespace Pelbedex.TM1.API
 
                 foreach (var tupleElement in dbs[i].Tuple)
                 {
-                    tuple.Tuple.Add("Dimensions('" + tupleElement.Dimension + "')/Hierarchies('" + tupleElement.Hierarchy + "')/Elements('" + tupleElement.Element + "')");
+                    tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(tupleElement.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(tupleElement.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(tupleElement.Element) + "')");
                 }
 
                 cellsPayload.Cells.Add(tuple);
@@ -1491,7 +1495,7 @@ namespace Pelbedex.TM1.API
 
             try
             {
-                var req = new RestRequest("Cubes('" + cube + "')/tm1.Update", Method.POST);
+                var req = new RestRequest("Cubes('" + MemberHelper.EscapeURLName(cube) + "')/tm1.Update", Method.POST);
                 if (Sandbox != "[Base]" && !string.IsNullOrEmpty(Sandbox))
                 {
                     req.AddQueryParameter("!sandbox", Sandbox);
@@ -1982,9 +1986,11 @@ namespace Pelbedex.TM1.API
                 var req = new RestRequest(new Uri(url), Method.GET);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
                 AddAuthorizationAndCookies(req);
-                // DownloadData bypasses ResponseCheck and retries. Whatever bytes come back,
-                // including an error body, are written to the path.
-                var data = RClient.DownloadData(req);
+                // Execute bypasses ResponseCheck and retries; an error status is raised instead of
+                // writing its body to the path.
+                var response = RClient.Execute(req);
+                if (!response.IsSuccessful) throw new APIException((int)response.StatusCode, response.Content);
+                var data = response.RawBytes;
                 System.IO.File.WriteAllBytes(path, data);
             }
             catch (Exception exc)
@@ -2225,7 +2231,9 @@ namespace Pelbedex.TM1.API
                 var req = new RestRequest(url + "/Document/Content", Method.GET);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
                 AddAuthorizationAndCookies(req);
-                var data = RClient.DownloadData(req);
+                var response = RClient.Execute(req);
+                if (!response.IsSuccessful) throw new APIException((int)response.StatusCode, response.Content);
+                var data = response.RawBytes;
                 System.IO.File.WriteAllBytes(path, data);
             }
             catch (Exception exc)
@@ -2406,7 +2414,9 @@ namespace Pelbedex.TM1.API
                 var req = new RestRequest(url + "/Document/Content", Method.GET);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
                 AddAuthorizationAndCookies(req);
-                var data = RClient.DownloadData(req);
+                var response = RClient.Execute(req);
+                if (!response.IsSuccessful) throw new APIException((int)response.StatusCode, response.Content);
+                var data = response.RawBytes;
                 return data;
             }
             catch (Exception exc)
@@ -2950,9 +2960,9 @@ namespace Pelbedex.TM1.API
                 
                 var req = new RestRequest(builder.ToString(), Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
-                // The JSON is built by hand. The document ID is the file name plus ".blob", and
-                // the display Name is the bare file name.
-                var jsonParameters = "{\"@odata.type\":\"#ibm.tm1.api.v1.Document\",\"ID\":\"" + fileName + ".blob\",\"Name\":\"" + fileName + "\"}";
+                // The document ID is the file name plus ".blob", and the display Name is the bare
+                // file name.
+                var jsonParameters = JsonConvert.SerializeObject(new Dictionary<string, string> { { "@odata.type", "#ibm.tm1.api.v1.Document" }, { "ID", fileName + ".blob" }, { "Name", fileName } });
                 req.AddParameter("application/json", jsonParameters, ParameterType.RequestBody);
 
                 var res = await ExecuteAsync(req);
@@ -3017,7 +3027,7 @@ namespace Pelbedex.TM1.API
 
                 var req = new RestRequest(builder.ToString(), Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
-                var jsonParameters = "{\"@odata.type\":\"#ibm.tm1.api.v1.Document\",\"ID\":\"" + fileName + ".blob\",\"Name\":\"" + fileName + "\"}";
+                var jsonParameters = JsonConvert.SerializeObject(new Dictionary<string, string> { { "@odata.type", "#ibm.tm1.api.v1.Document" }, { "ID", fileName + ".blob" }, { "Name", fileName } });
                 req.AddParameter("application/json", jsonParameters, ParameterType.RequestBody);
 
                 var res = await ExecuteAsync(req);
@@ -3049,8 +3059,7 @@ namespace Pelbedex.TM1.API
 
                 var req = new RestRequest(url.ToString(), Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
-                // The JSON is built by concatenation, so newName goes into the body as given.
-                var jsonParameters = "{\"Name\":\"" + newName + "\"}";
+                var jsonParameters = JsonConvert.SerializeObject(new { Name = newName });
                 req.AddParameter("application/json", jsonParameters, ParameterType.RequestBody);
 
                 var res = await ExecuteAsync(req);
@@ -3355,7 +3364,7 @@ namespace Pelbedex.TM1.API
                 var req = new RestRequest("Sandboxes('" + MemberHelper.EscapeURLName(sourceSandbox) + "')/tm1.Merge", Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
                 // The target is sent as a navigation path inside the JSON body.
-                var body = JsonConvert.SerializeObject(new SandboxMergeRequest { Target = string.Format("Sandboxes('{0}')", targetSandbox)});
+                var body = JsonConvert.SerializeObject(new SandboxMergeRequest { Target = string.Format("Sandboxes('{0}')", MemberHelper.EscapeURLName(targetSandbox))});
                 req.AddParameter("application/json", body, ParameterType.RequestBody);
                 var res = await ExecuteAsync(req);
                 if ((int)res.StatusCode >= 400)
@@ -3590,7 +3599,7 @@ namespace Pelbedex.TM1.API
 
             foreach (var tupleElement in dbFormula.Tuple)
             {
-                annotation.DimensionalContext.Add(string.Format("Dimensions('{0}')/Hierarchies('{1}')/Members('{2}')", tupleElement.Dimension, tupleElement.Hierarchy, tupleElement.Element));
+                annotation.DimensionalContext.Add(string.Format("Dimensions('{0}')/Hierarchies('{1}')/Members('{2}')", MemberHelper.EscapeURLName(tupleElement.Dimension), MemberHelper.EscapeURLName(tupleElement.Hierarchy), MemberHelper.EscapeURLName(tupleElement.Element)));
                 // CommentLocation lists the tuple's element names separated by commas. For example
                 // elements 2024 and East give "2024,East" once the trailing comma is removed
                 // below.
@@ -3760,7 +3769,7 @@ namespace Pelbedex.TM1.API
 
                     // One any() clause per element, joined with "and", so only annotations whose
                     // context holds every element match.
-                    strFilter.AppendFormat("DimensionalContext/any(d:d/Name eq '{0}' ) and ", elementName);
+                    strFilter.AppendFormat("DimensionalContext/any(d:d/Name eq '{0}' ) and ", MemberHelper.EscapeURLName(elementName));
                 }
 
                 if (strFilter.ToString().EndsWith(" and "))
@@ -4149,8 +4158,8 @@ namespace Pelbedex.TM1.API
                 // IDs are 0-based and follow the order of setExpressions.
                 @request.id = string.Format("{0}", i);
                 @request.url = url;
-                // The set expression is placed inside a JSON string literal as given.
-                @request.body = "{\"MDX\":\"" + setExpr + "\"}";
+                // The set expression is serialised, so quotes and backslashes in it are escaped.
+                @request.body = JsonConvert.SerializeObject(new { MDX = setExpr });
                 requests.Add(@request);
                 i++;
             }

@@ -132,15 +132,17 @@ namespace Pelbedex.TM1.API
         /// </summary>
         public Task<IRestResponse> QueueRequest(RestRequest request) 
         {
-            // Restarting the interval before each enqueue debounces the flush. For example, three
-            // requests 100 ms apart are sent together about 500 ms after the third arrives.
-            Reset();
-
             // WrappedRestRequest pairs the request with the TaskCompletionSource whose task the
             // caller awaits.
             WrappedRestRequest wrappedRestRequest = new WrappedRestRequest(request);
 
             _queue.Enqueue(wrappedRestRequest);
+
+            // Restarting the interval after each enqueue debounces the flush. For example, three
+            // requests 100 ms apart are sent together about 500 ms after the third arrives. It
+            // comes after the enqueue, so a ProcessQueue that found the queue empty and stopped
+            // the timer meanwhile is followed by this start.
+            Reset();
 
             return wrappedRestRequest.TaskCompletionSource.Task;
         }
@@ -168,13 +170,16 @@ namespace Pelbedex.TM1.API
 
             // Leaves the timer running while work remains so the leftover requests go out on the
             // next tick; an empty queue stops it so an idle instance does not tick.
-            if (_queue.Count > 0) 
-            { 
-                _timer.Start();
-            }
-            else 
+            lock (_timerLock)
             {
-                Stop();
+                if (_queue.Count > 0) 
+                { 
+                    _timer.Start();
+                }
+                else 
+                {
+                    Stop();
+                }
             }
         }
 
@@ -1862,7 +1867,7 @@ namespace Pelbedex.TM1.API
 
             try
             {
-                var req = new RestRequest("Cubes('" + dbFormula.Cube + "')/tm1.Update", Method.POST);
+                var req = new RestRequest("Cubes('" + MemberHelper.EscapeURLName(dbFormula.Cube) + "')/tm1.Update", Method.POST);
 
                 if (!string.IsNullOrEmpty(Sandbox) && Sandbox != "[Base]")
                 {
@@ -1883,9 +1888,10 @@ namespace Pelbedex.TM1.API
                 }
 
                 req.AddParameter("application/json", cellJson, ParameterType.RequestBody);
-                // The response is discarded. On the direct path failures throw, while a queued
-                // write that fails does not raise here.
-                await ExecuteAsync(req, batch);
+                // On the direct path failures throw; a queued write comes back unchecked, so its
+                // error status is raised here.
+                var res = await ExecuteAsync(req, batch);
+                if (res.StatusCode >= HttpStatusCode.BadRequest) throw ErrorFromResponse(res);
             }
             catch (APIException)
             {
@@ -1917,7 +1923,7 @@ namespace Pelbedex.TM1.API
 
                 foreach (var member in dbs[i].Tuple)
                 {
-                    Tuple.Tuple.Add("Dimensions('" + member.Dimension + "')/Hierarchies('" + member.Hierarchy + "')/Elements('" + member.Element + "')");
+                    Tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
                 }
 
                 payload.Cells.Add(Tuple);
@@ -1927,7 +1933,7 @@ namespace Pelbedex.TM1.API
 
             try
             {
-                var req = new RestRequest("Cubes('" + cube + "')/tm1.Update", Method.POST);
+                var req = new RestRequest("Cubes('" + MemberHelper.EscapeURLName(cube) + "')/tm1.Update", Method.POST);
 
                 if (!string.IsNullOrEmpty(Sandbox) && Sandbox != "[Base]")
                 {
@@ -2442,7 +2448,10 @@ namespace Pelbedex.TM1.API
 
                 AddAuthorizationAndCookies(req);
 
-                var res = RClient.DownloadData(req);
+                var response = RClient.Execute(req);
+                // An error status is raised instead of writing its body to the path.
+                if (!response.IsSuccessful) throw ErrorFromResponse(response);
+                var res = response.RawBytes;
 
                 File.WriteAllBytes(path, res);
             }
@@ -2725,7 +2734,10 @@ namespace Pelbedex.TM1.API
 
                 AddAuthorizationAndCookies(req);
 
-                var res = RClient.DownloadData(req);
+                var response = RClient.Execute(req);
+                // An error status is raised instead of writing its body to the path.
+                if (!response.IsSuccessful) throw ErrorFromResponse(response);
+                var res = response.RawBytes;
 
                 File.WriteAllBytes(path, res);
             }
@@ -2925,7 +2937,9 @@ namespace Pelbedex.TM1.API
 
                 AddAuthorizationAndCookies(req);
 
-                return RClient.DownloadData(req);
+                var response = RClient.Execute(req);
+                if (!response.IsSuccessful) throw ErrorFromResponse(response);
+                return response.RawBytes;
             }
             catch (Exception ex)
             {
@@ -3649,7 +3663,7 @@ namespace Pelbedex.TM1.API
                 var req = new RestRequest(url.ToString(), Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
 
-                var body = "{\"Name\":\"" + newName + "\"}";
+                var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = newName });
                 req.AddParameter("application/json", body, ParameterType.RequestBody);
 
                 var res = await ExecuteAsync(req);
@@ -3989,7 +4003,7 @@ namespace Pelbedex.TM1.API
 
                 var body = new SandboxMergeRequest
                 {
-                    Target = "Sandboxes('" + targetSandbox + "')"
+                    Target = "Sandboxes('" + MemberHelper.EscapeURLName(targetSandbox) + "')"
                 };
 
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(body);
@@ -4250,7 +4264,7 @@ namespace Pelbedex.TM1.API
 
                 foreach (var member in dbFormula.Tuple)
                 {
-                    body.DimensionalContext.Add("Dimensions('" + member.Dimension + "')/Hierarchies('" + member.Hierarchy + "')/Members('" + member.Element + "')");
+                    body.DimensionalContext.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Members('" + MemberHelper.EscapeURLName(member.Element) + "')");
                     body.CommentLocation += member.Element + ",";
                 }
 
@@ -4418,7 +4432,7 @@ namespace Pelbedex.TM1.API
                 foreach (var res in namesBatch.responses)
                 {
                     var el = res.body.Name;
-                    urlBuilder.AppendFormat("DimensionalContext/any(d:d/Name eq '{0}' ) and ", el);
+                    urlBuilder.AppendFormat("DimensionalContext/any(d:d/Name eq '{0}' ) and ", MemberHelper.EscapeURLName(el));
                 }
 
                 // Drops the trailing " and ". Example: names Jan and Actual give
@@ -4903,9 +4917,8 @@ namespace Pelbedex.TM1.API
                 request.method = "POST";
                 request.id = $"{i}";
                 request.url = url;
-                // The expression is inserted as it stands between the JSON string quotes of the
-                // body.
-                request.body = "{\"MDX\":\"" + expr + "\"}";
+                // The expression is serialised, so quotes and backslashes in it are escaped.
+                request.body = Newtonsoft.Json.JsonConvert.SerializeObject(new { MDX = expr });
                 batch.Add(request);
 
                 i++;
