@@ -62,6 +62,18 @@ namespace Pelbedex.TM1.Tests
             _stub.Server.Model.Settings["PulseURL"] = "http://pulse:8099";
 
             Assert.Contains("Pulsed", Load(new ArcUserPreferences { ServerGroupName = "grp" }, true).Keys);
+
+            // Settings without admin hosts and a server group without services still load.
+            _stub.Server.Model.Settings.Remove("AdminHosts");
+            _stub.Server.Model.PulseSettings.Add(new JObject { ["ServerName"] = "bare" });
+            var bare = Load(new ArcUserPreferences { ServerGroupName = "bare" }, true);
+            Assert.Contains("Plan", bare.Keys);
+            Assert.DoesNotContain("Pulsed", bare.Keys);
+
+            // A service without a connection URL is reached on this machine at its REST port.
+            ((JObject)_stub.Server.Model.PulseSettings[0]["Services"][0]).Remove("ConnectionURL");
+            _stub.Server.Model.Instance("Pulsed").ConnectionURL = "https://localhost:12360";
+            Assert.Contains("Pulsed", Load(new ArcUserPreferences { ServerGroupName = "grp" }, true).Keys);
         }
 
         [Fact]

@@ -105,9 +105,8 @@ namespace Pelbedex.TM1.API
                 arcSettings.AdminHosts2 = new List<string>();
                 _logger.Debug("Processing admin hosts. Count: {0}", arcSettings.AdminHosts?.Count ?? 0);
                 
-                // Throws NullReferenceException when the settings have no AdminHosts, which aborts
-                // the whole Load.
-                foreach (var item in arcSettings.AdminHosts)
+                // Settings with no AdminHosts give an empty list.
+                foreach (var item in arcSettings.AdminHosts ?? new List<object>())
                 {
                     if (item is string)
                     {
@@ -183,8 +182,8 @@ namespace Pelbedex.TM1.API
                                 userPref.ServerGroupName, pulseSetting.Services?.Length ?? 0);
                             arcSettings.PulseConnections = new List<Connection>();
 
-                            // Throws if the matched group has no Services array.
-                            foreach (var pulseServiceSettings in pulseSetting.Services)
+                            // A matched group with no Services array adds no connection.
+                            foreach (var pulseServiceSettings in pulseSetting.Services ?? new Pulse.PulseServiceSettings[0])
                             {
                                 var pulseConnection = Pulse.PulseService.GetConnectionFromPulseServiceSettings(pulseServiceSettings);
                                 var connection = new Connection();

@@ -121,7 +121,7 @@ namespace Pelbedex.TM1.API
 
                 _logger.Debug("Processing {0} admin hosts", responseSettings.AdminHosts?.Count ?? 0);
 
-                foreach (object host in responseSettings.AdminHosts)
+                foreach (object host in responseSettings.AdminHosts ?? new List<object>())
                 {
                     if (host is string)
                     {
@@ -210,7 +210,7 @@ namespace Pelbedex.TM1.API
                             // in this property are replaced.
                             responseSettings.PulseConnections = new List<Connection>();
 
-                            foreach (Pelbedex.TM1.Pulse.PulseServiceSettings nextService in selectedPulseSettings.Services)
+                            foreach (Pelbedex.TM1.Pulse.PulseServiceSettings nextService in selectedPulseSettings.Services ?? new Pelbedex.TM1.Pulse.PulseServiceSettings[0])
                             {
                                 Pelbedex.TM1.Pulse.Connection connectionPulse = Pelbedex.TM1.Pulse.PulseService.GetConnectionFromPulseServiceSettings(nextService);
 

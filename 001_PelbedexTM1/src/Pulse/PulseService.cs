@@ -18,7 +18,7 @@ namespace Pelbedex.TM1.Pulse
         {
             var parsedConnectionURL = ParseURL(pulseServiceSettings.ConnectionURL);
 
-            // ParseURL never returns null; a malformed or null URL makes it throw instead.
+            // ParseURL returns null for a missing or malformed URL.
             if (parsedConnectionURL == null)
             {
                 var localhostURL = "https://localhost:" + pulseServiceSettings.RESTAPIPort;
@@ -69,7 +69,8 @@ namespace Pelbedex.TM1.Pulse
 
         public static ParsedURL ParseURL(string url)
         {
-            var parsedURI = new Uri(url);
+            Uri parsedURI;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out parsedURI)) return null;
             // Uses System.Web, so this assembly must reference it.
             var parsedQueryString = System.Web.HttpUtility.ParseQueryString(parsedURI.Query);
 

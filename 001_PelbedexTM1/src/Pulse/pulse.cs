@@ -98,7 +98,8 @@ namespace Pelbedex.TM1.Pulse
 
         public static ParsedURL ParseURL(string url)
         {
-            var uri = new Uri(url);
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return null;
             var parseQueryString = HttpUtility.ParseQueryString(uri.Query);
 
             var searchObject = new Dictionary<string, string>();
