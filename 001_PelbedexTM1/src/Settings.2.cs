@@ -16,13 +16,13 @@ namespace Pelbedex.TM1
         static ILogger _logger = LogManager.GetCurrentClassLogger();
 
         public bool IsRemoteUrl { get; set; } = false;
-        public string Url { get; set; }
+        public string Url { get; set; } = "http://localhost:7070";
         public string UrlInUse { get; set; }
         [YamlIgnore]
         public string PulseServer { get; set; }
         public int QueryMinimumBatchSize { get; set; } = 250;
-        public int LocalPortNo { get; set; }
-        public int PicklistMaxSize { get; set; }
+        public int LocalPortNo { get; set; } = 7070;
+        public int PicklistMaxSize { get; set; } = 100;
         [YamlIgnore]
         public Nullable<bool> EnablePulseLogging { get; set; } = false;
         [YamlIgnore]
@@ -282,10 +282,9 @@ namespace Pelbedex.TM1
                         updateSettings = true;
                     }
 
-                    // Here a missing value becomes false, while a missing file yields true.
                     if (!settings.CalculateOnSandboxChange.HasValue)
                     {
-                        settings.CalculateOnSandboxChange = false;
+                        settings.CalculateOnSandboxChange = true;
                         updateSettings = true;
                     }
 

@@ -70,17 +70,17 @@ namespace Pelbedex.TM1
         public bool IsRemoteUrl { get; set; }
         public string Url { get; set; }
         public string UrlInUse { get; set; }
-        public int LocalPortNo { get; set; }
+        public int LocalPortNo { get; set; } = DefaultLocalPortNo;
         /// <summary>
         /// YamlDotNet creates instances through the constructor, so this initialiser also supplies
         /// 250 for a settings file that omits the key.
         /// </summary>
         public int QueryMinimumBatchSize { get; set; } = 250;
         /// <summary>
-        /// Has no initialiser, so a settings file without this key yields 0; only Open's no-file
-        /// defaults give it 100.
+        /// Like LocalPortNo, its initialiser supplies the default for a settings file that omits
+        /// the key.
         /// </summary>
-        public int PicklistMaxSize { get; set; }
+        public int PicklistMaxSize { get; set; } = 100;
         // True when the settings were read from an existing file; defaults to false when the file
         // is missing or unreadable.
         public bool HasSettings { get; private set; }
@@ -334,7 +334,7 @@ namespace Pelbedex.TM1
                     }
                     if (settings.CalculateOnSandboxChange == null)
                     {
-                        settings.CalculateOnSandboxChange = false;
+                        settings.CalculateOnSandboxChange = true;
                         hasMissingSettings = true;
                     }
                     if (settings.DeleteActiveFormRowsOnUpload == null)

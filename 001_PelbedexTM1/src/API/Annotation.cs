@@ -44,7 +44,7 @@ namespace Pelbedex.TM1.API
 
         public override int GetHashCode()
         {
-            return (13 * 7 + ID.GetHashCode()) * 7 + CommentValue.GetHashCode();
+            return (13 * 7 + (ID?.GetHashCode() ?? 0)) * 7 + (CommentValue?.GetHashCode() ?? 0);
         }
 
         public string CreatedLocal

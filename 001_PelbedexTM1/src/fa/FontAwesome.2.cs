@@ -74,8 +74,9 @@ namespace Pelbedex.TM1.fa
                     {
                         resizeWidth = 50;
                     }
-                    image = doc.Draw(resizeWidth, 0);
-                    image = Resize(image, width);
+                    var drawn = doc.Draw(resizeWidth, 0);
+                    image = Resize(drawn, width);
+                    drawn.Dispose();
                 }
                 else
                 {
@@ -122,8 +123,9 @@ namespace Pelbedex.TM1.fa
                     resizeWidth = 50;
                 }
 
-                var image = doc.Draw(resizeWidth, 0);
-                image = Resize(image, width);
+                var drawn = doc.Draw(resizeWidth, 0);
+                var image = Resize(drawn, width);
+                drawn.Dispose();
 
                 _cache.Add(key, image);
 

@@ -70,8 +70,9 @@ namespace Pelbedex.TM1.fa
                     // Example: width 32 gives 32 - 4 = 28, which is raised to 50; Resize then
                     // scales the larger render down to 28 pixels.
                     if (drawSize < 50) drawSize = 50;// ensure a resonable render quality
-                    image = svg.Draw(drawSize, 0);
-                    image = Resize(image, width);
+                    var drawn = svg.Draw(drawSize, 0);
+                    image = Resize(drawn, width);
+                    drawn.Dispose();
                 }
                 else
                 {
@@ -111,10 +112,11 @@ namespace Pelbedex.TM1.fa
 
                 int drawSize = width - _padding * 2;
                 if (drawSize < 50) drawSize = 50;// ensure a resonable render quality
-                System.Drawing.Image image = svg.Draw(drawSize, 0);
+                var drawn = svg.Draw(drawSize, 0);
 
                 // make background white instead of transparent and pad all sides
-                image = Resize(image, width);
+                System.Drawing.Image image = Resize(drawn, width);
+                drawn.Dispose();
                 _cache.Add(cachePath, image);
                 return image;
             }
