@@ -47,7 +47,7 @@ namespace Pelbedex.TM1.UI
 
             // Keeps the parameter name and its separator (group 1) and replaces the value up to
             // the next &, # or whitespace, so ?code=abc&state=1 becomes ?code=<redacted>&state=1.
-            // Names match regardless of case, but only after a ? or &.
+            // Names match regardless of case, but only after a ?, & or #.
             return SecretQueryPattern.Replace(url, "$1<redacted>");
         }
 
@@ -181,7 +181,7 @@ namespace Pelbedex.TM1.UI
         /// alternation, so adding a name to the array is enough to mask it.
         /// </summary>
         private static readonly System.Text.RegularExpressions.Regex SecretQueryPattern = new System.Text.RegularExpressions.Regex(
-            @"([?&](?:" + string.Join("|", SecretQueryParameters.Select(System.Text.RegularExpressions.Regex.Escape)) + @")=)[^&#\s]*",
+            @"([?&#](?:" + string.Join("|", SecretQueryParameters.Select(System.Text.RegularExpressions.Regex.Escape)) + @")=)[^&#\s]*",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
         /// <summary>
@@ -433,6 +433,7 @@ namespace Pelbedex.TM1.UI
             {
                 txtVersion.Text,
                 txtCustomerName.Text,
+                txtLicense.Text,
                 txtComputerName.Text,
                 txtComputerDomain.Text,
                 txtNetworkDomain.Text,

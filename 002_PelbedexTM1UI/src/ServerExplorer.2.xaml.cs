@@ -28,7 +28,7 @@ namespace Pelbedex.TM1.UI
         {
             _app = app;
             WebViewOptions options = new WebViewOptions();
-            options.EnableWebSecurity = false;
+            options.EnableWebSecurity = true;
             EngineOptions.Default.SetDefaultWebViewOptions(options);
 
             InitializeComponent();
@@ -111,17 +111,19 @@ namespace Pelbedex.TM1.UI
 
         private void LoginDebounceTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            Pelbedex.TM1.API.Instance instanceToLogin;
             lock (_lock)
             {
                 _loginDebounceTimer.Stop();
+                instanceToLogin = _instanceToLogin;
             }
 
             try
             {
-                string authHeader = _instanceToLogin.AuthorizationHeader;
+                string authHeader = instanceToLogin.AuthorizationHeader;
                 if (!string.IsNullOrEmpty(authHeader))
                 {
-                    string instanceName = (_instanceToLogin.Name ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                    string instanceName = (instanceToLogin.Name ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                     object success = webcontrol.WebView.EvalScript(string.Concat("arcLogin('", instanceName, "','", authHeader.Replace("'", ""), "')"));
                     if (success != null && success is bool && (bool)success)
                     {
@@ -134,7 +136,7 @@ namespace Pelbedex.TM1.UI
                             }
                             catch (Exception ex)
                             {
-                                _logger.Error(ex, "Unable to show login page for instance {0}", _instanceToLogin.Name);
+                                _logger.Error(ex, "Unable to show login page for instance {0}", instanceToLogin.Name);
                             }
                         }));
                     }
@@ -234,8 +236,9 @@ namespace Pelbedex.TM1.UI
                 var hiddenConnectionsFromLocalStorage = webcontrol.WebView.EvalScript("localStorage.getItem(\"ngStorage-hiddenConnections\")") as string;
                 var arcServerGroupNameFromLocalStorage = webcontrol.WebView.EvalScript("localStorage.getItem(\"ngStorage-serverGroupName\")") as string;
 
-                Dictionary<string, bool> hiddenAdminHosts = JsonConvert.DeserializeObject<Dictionary<string, bool>>(hiddenAdminHostsFromLocalStorage);
-                Dictionary<string, bool> hiddenConnections = JsonConvert.DeserializeObject<Dictionary<string, bool>>(hiddenConnectionsFromLocalStorage);
+                // A missing entry, as on the first run, leaves its list null.
+                Dictionary<string, bool> hiddenAdminHosts = hiddenAdminHostsFromLocalStorage == null ? null : JsonConvert.DeserializeObject<Dictionary<string, bool>>(hiddenAdminHostsFromLocalStorage);
+                Dictionary<string, bool> hiddenConnections = hiddenConnectionsFromLocalStorage == null ? null : JsonConvert.DeserializeObject<Dictionary<string, bool>>(hiddenConnectionsFromLocalStorage);
 
                 userPreferences.HiddenAdminHosts = hiddenAdminHosts;
                 userPreferences.HiddenConnections = hiddenConnections;

@@ -86,20 +86,24 @@ namespace Pelbedex.TM1.UI
 
         private void LoginDebounceTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Read once under the lock, so a LoginSoon meanwhile cannot pair one instance's name
+            // with another's credentials.
+            Instance instanceToLogin;
             lock (_lock)
             {
                 _loginDebounceTimer.Stop();
+                instanceToLogin = _instanceToLogin;
             }
 
             try
             {
-                var authorizationHeader = _instanceToLogin.AuthorizationHeader;
+                var authorizationHeader = instanceToLogin.AuthorizationHeader;
 
                 if (!string.IsNullOrEmpty(authorizationHeader))
                 {
                     // Trigger the login from the TM1 API. Map it to Slice
                     object result = _browserView.EvalScript(
-                        "arcLogin('" + EscapeScriptString(_instanceToLogin.Name) + "','" + authorizationHeader.Replace("'", "") + "')");
+                        "arcLogin('" + EscapeScriptString(instanceToLogin.Name) + "','" + authorizationHeader.Replace("'", "") + "')");
                     if (result != null && result is bool && (bool)result)
                     {
                         Dispatcher.BeginInvoke(
@@ -113,7 +117,7 @@ namespace Pelbedex.TM1.UI
                                         }
                                         catch (Exception exception) // the window could not be activated, it stays hidden
                                         {
-                                            _logger.Error(exception, "Unable to show login page for instance {0}", _instanceToLogin.Name);
+                                            _logger.Error(exception, "Unable to show login page for instance {0}", instanceToLogin.Name);
                                         }
                                     }));
                     }
@@ -121,7 +125,7 @@ namespace Pelbedex.TM1.UI
             }
             catch (Exception exception) // the authorization header or the page could not be obtained, the window stays hidden
             {
-                _logger.Error(exception, "Could not show login page for instance {0}", _instanceToLogin?.Name);
+                _logger.Error(exception, "Could not show login page for instance {0}", instanceToLogin?.Name);
             }
         }
 

@@ -188,7 +188,8 @@ namespace Pelbedex.TM1.UI
 
             if (_serverSettings.Connections != null)
             {
-                this._connections = _serverSettings.Connections.ToList();
+                // Copies, so an edited row is not the stored connection it is checked against.
+                this._connections = Helper.DeepCopy(_serverSettings.Connections.ToList());
             }
 
             this.dgConnections.ItemsSource = _connections;
@@ -347,9 +348,9 @@ namespace Pelbedex.TM1.UI
                 var originalAdminHostUrls = _serverSettings.AdminHosts;
 
                 _serverSettings.SessionTimeout = Int32.Parse(this.txtSessionTimeout.Text);
-                _serverSettings.AdminHosts = this._adminHosts.Where(x => !string.IsNullOrEmpty(x.URL)).Select(x => x.URL).ToArray();
+                var adminHostUrls = this._adminHosts.Where(x => !string.IsNullOrEmpty(x.URL)).Select(x => x.URL).ToArray();
 
-                foreach (var adminHost in _serverSettings.AdminHosts)
+                foreach (var adminHost in adminHostUrls)
                 {
                     if (Array.IndexOf(originalAdminHostUrls, adminHost) == -1)
                     {
@@ -383,11 +384,15 @@ namespace Pelbedex.TM1.UI
                     }
                 }
 
+                // Stored only after every new host passed its check, so a host that failed is
+                // probed again on the next OK.
+                _serverSettings.AdminHosts = adminHostUrls;
+
                 var originalConnections = _serverSettings.Connections;
 
-                _serverSettings.Connections = this._connections.Where(x => !string.IsNullOrEmpty(x.Name) && !string.IsNullOrEmpty(x.URL)).ToArray();
+                var connections = this._connections.Where(x => !string.IsNullOrEmpty(x.Name) && !string.IsNullOrEmpty(x.URL)).ToArray();
 
-                foreach (var connection in _serverSettings.Connections)
+                foreach (var connection in connections)
                 {
                     // A missing original list means every connection is treated as new and probed.
                     if (originalConnections == null || originalConnections.Count(x => x.URL == connection.URL) == 0)
@@ -421,6 +426,7 @@ namespace Pelbedex.TM1.UI
                         }
                     }
                 }
+                _serverSettings.Connections = connections;
 
                 // The remote URL is probed on every save while the box is checked, not only when
                 // it has changed.
@@ -490,9 +496,10 @@ namespace Pelbedex.TM1.UI
                 return;
             }
 
-            // ForceReload stays set even when the save below fails and the dialog stays open.
+            // ForceReload is lowered again when the save below fails and the dialog stays open.
             ForceReload = true;
             btnOK_Click(sender, e);
+            if (DialogResult != true) ForceReload = false;
         }
 
         private void chkIsRemoteUrl_Checked(object sender, RoutedEventArgs e)

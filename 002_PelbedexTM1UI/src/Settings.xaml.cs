@@ -198,7 +198,8 @@ namespace Pelbedex.TM1.UI
 
                 if (_serverSettings.Connections != null)
                 {
-                    _connections = _serverSettings.Connections.ToList();
+                    // Copies, so an edited row is not the stored connection it is checked against.
+                    _connections = Helper.DeepCopy(_serverSettings.Connections.ToList());
                 }
                 dgConnections.ItemsSource = _connections;
 
@@ -487,7 +488,8 @@ namespace Pelbedex.TM1.UI
 
         /// <summary>
         /// ForceReload is raised before delegating to OK, so it is already set when a successful
-        /// save closes the dialog. If validation or saving fails, the dialog stays open.
+        /// save closes the dialog. If validation or saving fails, the dialog stays open and
+        /// ForceReload is lowered again.
         /// </summary>
         private void btnReloadBrowsers_Click(object sender, RoutedEventArgs e)
         {
@@ -496,6 +498,7 @@ namespace Pelbedex.TM1.UI
                 return;
             ForceReload = true;
             btnOK_Click(sender, e);
+            if (DialogResult != true) ForceReload = false;
         }
 
         private void chkIsRemoteUrl_Checked(object sender, RoutedEventArgs e)

@@ -196,15 +196,13 @@ namespace Pelbedex.TM1.UI
         }
 
         /// <summary>
-        /// Builds the options of the shared environment: the renderer web security is disabled
-        /// and single sign-on with the operating system's primary account is allowed
+        /// Builds the options of the shared environment: the renderer keeps its web security and
+        /// single sign-on with the operating system's primary account is allowed
         /// </summary>
         internal static CoreWebView2EnvironmentOptions BuildEnvironmentOptions()
         {
             return new CoreWebView2EnvironmentOptions
             {
-                AdditionalBrowserArguments = "--disable-web-security",
-
                 // Use the user's operating system primary account for single sign-on
                 AllowSingleSignOnUsingOSPrimaryAccount = true
             };

@@ -561,7 +561,7 @@ namespace Pelbedex.TM1.UI {
             string arcUrl = _arcUrlProvider != null ? _arcUrlProvider() : null;
             Uri arc;
             if (string.IsNullOrEmpty(arcUrl) || !Uri.TryCreate(arcUrl, UriKind.Absolute, out arc)) {
-                return true; // Arc URL not configured
+                return false; // Arc URL not configured: no origin is Arc's
             }
             return IsSameHost(uri, arc);
         }
@@ -702,7 +702,8 @@ namespace Pelbedex.TM1.UI {
         /// </summary>
         public List<System.Net.Cookie> TryReadCookies(string url, out string notReadyReason) {
             notReadyReason = null;
-            if (Core == null) {
+            // Core reads the control, which only its own thread may touch.
+            if ((_control.Dispatcher.CheckAccess() ? Core : _control.Dispatcher.Invoke(() => Core)) == null) {
                 notReadyReason = "webview2 control not initialised yet";
                 return null;
             }
@@ -806,7 +807,7 @@ namespace Pelbedex.TM1.UI {
 
         /// <summary>
         /// Unlike IsArcOrigin, non-HTTP(S) origins give false rather than the current bridge state;
-        /// an empty or unparsable Arc URL still grants every HTTP(S) origin.
+        /// an empty or unparsable Arc URL grants no origin.
         /// </summary>
         private bool IsArcPermissionOrigin(string url) {
             Uri uri;
@@ -816,7 +817,7 @@ namespace Pelbedex.TM1.UI {
             string arcUrl = _arcUrlProvider != null ? _arcUrlProvider() : null;
             Uri arc;
             if (string.IsNullOrEmpty(arcUrl) || !Uri.TryCreate(arcUrl, UriKind.Absolute, out arc)) {
-                return true; // Arc URL not configured
+                return false; // Arc URL not configured: no origin is Arc's
             }
             return IsSameHost(uri, arc);
         }
