@@ -274,7 +274,7 @@ namespace Pelbedex.TM1.API
 
                 _logger.Debug("Requesting instances from {0} (_api/instances)", arcUrl);
 
-                RestRequest request1 = new RestRequest(instancesRequest, Method.POST);
+                RestRequest requestInstances = new RestRequest(instancesRequest, Method.POST);
 
                 // The whole adjusted settings object is the request body, so the server builds the
                 // instance list from what is left after hiding and additions.
@@ -282,22 +282,22 @@ namespace Pelbedex.TM1.API
 
                 _logger.Debug("Instances request payload length {0}", jsonBody?.Length ?? 0);
 
-                request1.AddParameter("application/json", jsonBody, ParameterType.RequestBody);
+                requestInstances.AddParameter("application/json", jsonBody, ParameterType.RequestBody);
 
-                IRestResponse response2 = client.ExecuteAsync(request1).Result;
+                IRestResponse responseInstances = client.ExecuteAsync(requestInstances).Result;
 
-                _logger.Debug("Instances response received: status {0}, successful: {1}", response2.StatusCode, response2.IsSuccessful);
+                _logger.Debug("Instances response received: status {0}, successful: {1}", responseInstances.StatusCode, responseInstances.IsSuccessful);
 
-                if (!response2.IsSuccessful)
+                if (!responseInstances.IsSuccessful)
                 {
                     string message = "Error retrieving instances response from Arc.";
 
-                    _logger.Error("Instances request to {0} failed with status {1}: {2}", arcUrl, response2.StatusCode, response2.ErrorMessage);
+                    _logger.Error("Instances request to {0} failed with status {1}: {2}", arcUrl, responseInstances.StatusCode, responseInstances.ErrorMessage);
 
-                    throw new ApplicationException(message, response2.ErrorException);
+                    throw new ApplicationException(message, responseInstances.ErrorException);
                 }
 
-                _logger.Debug("Deserializing instances response, content length {0}", response2.Content?.Length ?? 0);
+                _logger.Debug("Deserializing instances response, content length {0}", responseInstances.Content?.Length ?? 0);
 
                 // System.Version compares component by component, so "2.10" counts as later than
                 // "2.4" (10 > 4) and uses the wrapped format; a version string it cannot parse
@@ -309,21 +309,21 @@ namespace Pelbedex.TM1.API
 
                 //Compare if the Arc response is 2.4 or later
                 //From 2.4 on the response includes the key Instances with a list of instances
-                List<Instance> instances2 = new List<Instance>();
+                List<Instance> arcInstances = new List<Instance>();
 
                 // 2.4 and later wrap the list in an object with Instances and Errors; earlier
                 // versions return a bare array.
                 if (arcVersion.CompareTo(arcVersionFrom) >= 0)
                 {
-                    instances2 = JsonConvert.DeserializeObject<InstancesResponse>(response2.Content).Instances;
+                    arcInstances = JsonConvert.DeserializeObject<InstancesResponse>(responseInstances.Content).Instances;
 
-                    _logger.Debug("Deserialized {0} instances using InstancesResponse (Arc 2.4 or later)", instances2?.Count ?? 0);
+                    _logger.Debug("Deserialized {0} instances using InstancesResponse (Arc 2.4 or later)", arcInstances?.Count ?? 0);
                 }
                 else
                 {
-                    instances2 = JsonConvert.DeserializeObject<List<Instance>>(response2.Content);
+                    arcInstances = JsonConvert.DeserializeObject<List<Instance>>(responseInstances.Content);
 
-                    _logger.Debug("Deserialized {0} instances using List<Instance> (Arc earlier than 2.4)", instances2?.Count ?? 0);
+                    _logger.Debug("Deserialized {0} instances using List<Instance> (Arc earlier than 2.4)", arcInstances?.Count ?? 0);
                 }
 
                 Instances retrievedInstances = new Instances();
@@ -356,7 +356,7 @@ namespace Pelbedex.TM1.API
                         // Disappearance is judged by ID while reuse below is judged by name: an
                         // instance renamed on the server keeps its ID, so it is not parked in the
                         // removed cache and comes back as a new object under its new name.
-                        if (!instances2.Any(x => x.ID == instance.Value.ID))
+                        if (!arcInstances.Any(x => x.ID == instance.Value.ID))
                         {
                             _logger.Debug("Instance {0} (ID {1}) no longer returned by Arc", instance.Key, instance.Value.ID);
 
@@ -386,9 +386,9 @@ namespace Pelbedex.TM1.API
                 // expiry are not carried over.
                 List<System.Net.Cookie> cookies = new List<System.Net.Cookie>();
 
-                _logger.Trace("Extracting {0} cookie(s) from instances response", response2.Cookies?.Count ?? 0);
+                _logger.Trace("Extracting {0} cookie(s) from instances response", responseInstances.Cookies?.Count ?? 0);
 
-                foreach (RestSharp.RestResponseCookie nextCookie in response2.Cookies)
+                foreach (RestSharp.RestResponseCookie nextCookie in responseInstances.Cookies)
                 {
                     System.Net.Cookie cookie = new System.Net.Cookie(nextCookie.Name, nextCookie.Value);
                     cookies.Add(cookie);
@@ -400,10 +400,10 @@ namespace Pelbedex.TM1.API
                 // from it drop out of Current in both refresh modes.
                 _current = new Instances();
 
-                _logger.Debug("Processing {0} instances from Arc response", instances2.Count);
+                _logger.Debug("Processing {0} instances from Arc response", arcInstances.Count);
 
                 // Add each instance to the returned list
-                foreach (Instance instance in instances2)
+                foreach (Instance instance in arcInstances)
                 {
                     _logger.Trace("Processing instance {0} (ID {1})", instance.Name, instance.ID);
 
@@ -542,9 +542,9 @@ namespace Pelbedex.TM1.API
             try
             {
                 //Retrieving The Instance From clicked URI String from tm1rest
-                Uri myUri = new Uri(url);
+                Uri uri = new Uri(url);
 
-                string[] parts = myUri.Fragment.Split('/');
+                string[] parts = uri.Fragment.Split('/');
 
                 if (parts.Length > 2)
                 {
