@@ -8,7 +8,6 @@
  * pushes the chosen level into NLog's shared rules and into a static minimum that
  * IsUserLogLevelEnabled checks.
  */
-using static System.Net.Mime.MediaTypeNames;
 using System;
 using System.IO;
 using System.Collections.Generic;

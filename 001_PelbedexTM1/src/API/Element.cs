@@ -6,7 +6,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using RestSharp;
 
 namespace Pelbedex.TM1.API

@@ -2,7 +2,6 @@
  * Error code and message as carried by an API error reply.
  */
 using Newtonsoft.Json;
-using Newtonsoft.Json;
 using RestSharp;
 
 namespace Pelbedex.TM1.API

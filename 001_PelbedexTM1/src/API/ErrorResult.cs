@@ -2,7 +2,6 @@
  * Wraps an Error for replies that nest it under an "Error" property.
  */
 using Newtonsoft.Json;
-using Newtonsoft.Json;
 using RestSharp;
 
 namespace Pelbedex.TM1.API

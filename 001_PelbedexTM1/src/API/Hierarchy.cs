@@ -5,7 +5,6 @@
  */
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using RestSharp;
 
 namespace Pelbedex.TM1.API
