@@ -1168,7 +1168,7 @@ namespace Pelbedex.TM1.API
 
                     // Tries the private and public subset of that name together; a private match
                     // wins.
-                    var req = await ExecuteSubsetRequest(collection =>
+                    var res = await ExecuteSubsetRequest(collection =>
                     {
                         var subsetReq = new RestRequest("Dimensions('" + MemberHelper.EscapeURLName(dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(hierarchy) + "')/" + collection + "('" + MemberHelper.EscapeURLName(subset) + "')/Elements", Method.GET);
                         subsetReq.AddQueryParameter("$select", "Name,Index,Attributes");
@@ -1177,7 +1177,7 @@ namespace Pelbedex.TM1.API
                         return subsetReq;
                     }, true);
 
-                    var lr = Newtonsoft.Json.JsonConvert.DeserializeObject<ListResult<Element>>(req.Content);
+                    var lr = Newtonsoft.Json.JsonConvert.DeserializeObject<ListResult<Element>>(res.Content);
 
                     return lr.Value[0];
                 }
@@ -1286,7 +1286,7 @@ namespace Pelbedex.TM1.API
                     {
                         // Any other part count is reported as an invalid formula naming the
                         // offending member.
-                        throw new APIException(string.Format("Invalid DBR formula. Error at {0}", string.Join(",", new string[] { members[j] })));
+                        throw new APIException(string.Format("Invalid DBR formula. Error at {0}", members[j]));
                     }
                 }
 
@@ -1339,7 +1339,7 @@ namespace Pelbedex.TM1.API
                     }
                     else
                     {
-                        throw new APIException(string.Format("Invalid DBR formula. Error at {0}", string.Join(",", new string[] { members[j] })));
+                        throw new APIException(string.Format("Invalid DBR formula. Error at {0}", members[j]));
                     }
                 }
             }
@@ -1558,10 +1558,8 @@ namespace Pelbedex.TM1.API
 
                 // Execute blocks the calling thread and makes at most two attempts.
                 var res = Execute(req);
-                
-                string json = res.Content;
 
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Cellset>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Cellset>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXRows on {0} completed in {1}ms", Name, watch.ElapsedMilliseconds);
@@ -1613,9 +1611,7 @@ namespace Pelbedex.TM1.API
 
                 var res = Execute(req);
 
-                string json = res.Content;
-
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Cellset>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Cellset>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXActiveForm on {0} completed in {1}ms", Name, watch.ElapsedMilliseconds);
@@ -1661,9 +1657,7 @@ namespace Pelbedex.TM1.API
 
                 var res = await ExecuteAsync(req, true);
 
-                string json = res.Content;
-
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXSetExpression on {0} returned {1} elements in {2}ms", Name, result.Cardinality, watch.ElapsedMilliseconds);
@@ -1708,9 +1702,7 @@ namespace Pelbedex.TM1.API
 
                 var res = await ExecuteAsync(req, true);
 
-                string json = res.Content;
-
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXSetExpression on {0} returned {1} elements in {2}ms", Name, result.Cardinality, watch.ElapsedMilliseconds);
@@ -1758,9 +1750,7 @@ namespace Pelbedex.TM1.API
 
                 var res = await ExecuteAsync(req, true);
 
-                string json = res.Content;
-
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXSetExpression on {0} returned {1} elements in {2}ms", Name, result.Cardinality, watch.ElapsedMilliseconds);
@@ -1815,9 +1805,7 @@ namespace Pelbedex.TM1.API
                 // and its body will not match the expected result.
                 var res = await ExecuteAsync(req, batch);
 
-                string json = res.Content;
-
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(json);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<MDXSetExpressionResult>(res.Content);
 
                 watch.Stop();
                 _logger.Debug("ExecuteMDXSetExpression on {0} returned {1} elements in {2}ms", Name, result.Cardinality, watch.ElapsedMilliseconds);
@@ -1851,18 +1839,18 @@ namespace Pelbedex.TM1.API
         {
             var payload = new TM1CellUpdateRequest();
 
-            var Tuple = new TM1Tuple();
-            Tuple.Tuple = new List<string>();
+            var tuple = new TM1Tuple();
+            tuple.Tuple = new List<string>();
 
             foreach(var member in dbFormula.Tuple)
             {
                 // Members are added in tuple order, and the server matches them to the cube's
                 // dimensions.
-                Tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
+                tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
             }
 
             payload.Cells = new List<TM1Tuple>();
-            payload.Cells.Add(Tuple);
+            payload.Cells.Add(tuple);
             payload.Value = dbFormula.Value.ToString();
 
             try
@@ -1918,15 +1906,15 @@ namespace Pelbedex.TM1.API
             for (int i = 0; i < dbs.Count; i++)
             {
 
-                var Tuple = new TM1Tuple();
-                Tuple.Tuple = new List<string>();
+                var tuple = new TM1Tuple();
+                tuple.Tuple = new List<string>();
 
                 foreach (var member in dbs[i].Tuple)
                 {
-                    Tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
+                    tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
                 }
 
-                payload.Cells.Add(Tuple);
+                payload.Cells.Add(tuple);
             }
 
             payload.Value = value;
@@ -1989,7 +1977,6 @@ namespace Pelbedex.TM1.API
         public async Task<ProcessExecuteResult> ExecuteProcess(string processName, List<ExecuteProcessParameter> parameters)
         {
             var payload = new ExecuteProcessRequest();
-            payload.Parameters = new List<ExecuteProcessParameter>();
             payload.Parameters = parameters;
 
             try
@@ -2171,14 +2158,14 @@ namespace Pelbedex.TM1.API
 
             if (_dimensionHierarchyAttributes.ContainsKey(dimensionHierarchy))
             {
-                var attributeTmp = _dimensionHierarchyAttributes[dimensionHierarchy].Find(x => x.Name.Equals(attribute, StringComparison.OrdinalIgnoreCase));
+                var elementAttribute = _dimensionHierarchyAttributes[dimensionHierarchy].Find(x => x.Name.Equals(attribute, StringComparison.OrdinalIgnoreCase));
 
-                if (attributeTmp == null)
+                if (elementAttribute == null)
                 {
                     throw new Exception("Unable to find attribute: " + attribute + ". Try to refresh TM1 objects in Slice.");
                 }
 
-                attributeType = attributeTmp.Type;
+                attributeType = elementAttribute.Type;
             }
             else
             {
@@ -2196,14 +2183,14 @@ namespace Pelbedex.TM1.API
                 // the lookup below reads it.
                 _dimensionHierarchyAttributes.TryAdd(dimensionHierarchy, attributes);
 
-                var attributeTmp = _dimensionHierarchyAttributes[dimensionHierarchy].Find(x => x.Name.Equals(attribute, StringComparison.OrdinalIgnoreCase));
+                var elementAttribute = _dimensionHierarchyAttributes[dimensionHierarchy].Find(x => x.Name.Equals(attribute, StringComparison.OrdinalIgnoreCase));
 
-                if (attributeTmp == null)
+                if (elementAttribute == null)
                 {
                     throw new Exception("Unable to find attribute: " + attribute + ". Try to refresh TM1 objects in Slice.");
                 }
 
-                attributeType = attributeTmp.Type;
+                attributeType = elementAttribute.Type;
             }
 
             return attributeType;
@@ -2393,9 +2380,7 @@ namespace Pelbedex.TM1.API
 
                 var res = await ExecuteAsync(req);
 
-                var tip = Newtonsoft.Json.JsonConvert.DeserializeObject<TIProcess>(res.Content);
-
-                return tip;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<TIProcess>(res.Content);
             }
             catch(APIException)
             {
@@ -2451,9 +2436,8 @@ namespace Pelbedex.TM1.API
                 var response = RClient.Execute(req);
                 // An error status is raised instead of writing its body to the path.
                 if (!response.IsSuccessful) throw ErrorFromResponse(response);
-                var res = response.RawBytes;
 
-                File.WriteAllBytes(path, res);
+                File.WriteAllBytes(path, response.RawBytes);
             }
             catch (Exception ex)
             {
@@ -2572,16 +2556,16 @@ namespace Pelbedex.TM1.API
 
                 var payload = new TM1CellUpdateRequest();
 
-                var Tuple = new TM1Tuple();
-                Tuple.Tuple = new List<string>();
+                var tuple = new TM1Tuple();
+                tuple.Tuple = new List<string>();
 
                 foreach (var member in dbs[i].Tuple)
                 {
-                    Tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
+                    tuple.Tuple.Add("Dimensions('" + MemberHelper.EscapeURLName(member.Dimension) + "')/Hierarchies('" + MemberHelper.EscapeURLName(member.Hierarchy) + "')/Elements('" + MemberHelper.EscapeURLName(member.Element) + "')");
                 }
 
                 payload.Cells = new List<TM1Tuple>();
-                payload.Cells.Add(Tuple);
+                payload.Cells.Add(tuple);
                 payload.Value = dbs[i].Value.ToString();
 
                 batchRequest.body = payload;
@@ -2737,9 +2721,8 @@ namespace Pelbedex.TM1.API
                 var response = RClient.Execute(req);
                 // An error status is raised instead of writing its body to the path.
                 if (!response.IsSuccessful) throw ErrorFromResponse(response);
-                var res = response.RawBytes;
 
-                File.WriteAllBytes(path, res);
+                File.WriteAllBytes(path, response.RawBytes);
             }
             catch (Exception ex)
             {
@@ -3423,9 +3406,9 @@ namespace Pelbedex.TM1.API
                     throw ErrorFromResponse(res);
                 }
 
-                var element = Newtonsoft.Json.JsonConvert.DeserializeObject<Edge>(res.Content);
+                var edge = Newtonsoft.Json.JsonConvert.DeserializeObject<Edge>(res.Content);
 
-                return element.Weight;
+                return edge.Weight;
             }
             catch (APIException)
             {
@@ -3660,7 +3643,7 @@ namespace Pelbedex.TM1.API
         {
             try
             {
-                var req = new RestRequest(url.ToString(), Method.POST);
+                var req = new RestRequest(url, Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
 
                 var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = newName });
@@ -4273,10 +4256,9 @@ namespace Pelbedex.TM1.API
                     body.CommentLocation = body.CommentLocation.Remove(body.CommentLocation.Length - 1, 1);
                 }
 
-                var req = new RestRequest();
+                var req = new RestRequest("Annotations", Method.POST);
                 try
                 {
-                    req = new RestRequest("Annotations", Method.POST);
                     var bodyJson = Newtonsoft.Json.JsonConvert.SerializeObject(body);
                     req.AddParameter("application/json", bodyJson, ParameterType.RequestBody);
                     // Goes direct, so a 404 normally arrives as an APIException in the catch below
@@ -4429,9 +4411,9 @@ namespace Pelbedex.TM1.API
                 urlBuilder.AppendFormat("Cubes('{0}')/Annotations?$filter=", MemberHelper.EscapeURLName(dbFormula.Cube));
                 // A missing element leaves a response without a body, which fails here and is
                 // wrapped below.
-                foreach (var res in namesBatch.responses)
+                foreach (var nameResponse in namesBatch.responses)
                 {
-                    var el = res.body.Name;
+                    var el = nameResponse.body.Name;
                     urlBuilder.AppendFormat("DimensionalContext/any(d:d/Name eq '{0}' ) and ", MemberHelper.EscapeURLName(el));
                 }
 
@@ -4445,9 +4427,9 @@ namespace Pelbedex.TM1.API
 
                 var req = new RestRequest(urlBuilder.ToString(), Method.GET);
 
-                var res2 = await ExecuteAsync(req);
+                var res = await ExecuteAsync(req);
 
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<ListResult<Annotation>>(res2.Content);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<ListResult<Annotation>>(res.Content);
 
                 if (result.Value.Length != 0)
                 {
@@ -4728,8 +4710,7 @@ namespace Pelbedex.TM1.API
 
             req.AddParameter("application/json", body, ParameterType.RequestBody);
 
-            var request = req as IRestRequest;
-            request.AddHeader("Authorization", token);
+            req.AddHeader("Authorization", token);
 
             AddCookies(req);
 
