@@ -1,464 +1,355 @@
 /*
- * Supplies secret-free SSO diagnostics and the startup and about window. SSODiagnostics masks
- * single-use query values and strips authentication tokens before anything is logged. Its
- * identity, proxy and Kerberos logging each run on a thread-pool task and catch their own
- * exceptions, so a slow lookup or a failing klist only produces a log line. Splash picks one of
- * two modes in its constructor: loading mode, where a dispatcher timer animates the Starting text
- * until the window closes, or about mode, which fills identity and licence fields from a
- * LicenseInfo that the Copy button joins onto the clipboard.
+ * Hosts one browser view and turns its events into the SSO flow. The constructor creates the view
+ * inside browserHost and subscribes to its load, failure, close and response events. Show tags the
+ * URL, records the attempt and loads it. A navigation or response whose URL starts with the app's
+ * UrlInUse followed by /auth/token marks completion once under a lock, tells the app, and then
+ * closes the window. A pooled window turns that close into a hide and reset so it can be shown
+ * again, and retries a failed navigation once after a delay.
  */
-using Microsoft.Win32;
 using NLog;
 using System;
 using System.ComponentModel;
-using System.Diagnostics;
-using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace Pelbedex.TM1.UI
 {
     /// <summary>
-    /// Secret-free diagnostics around the SSO browser windows. URLs are logged only after their
-    /// single-use secret query values are masked, and auth header tokens are never logged.
-    ///
-    /// The logging methods run off the UI thread and catch their own exceptions, so diagnostics
-    /// can never stall or break the SSO flow.
+    /// Code-behind for the browser-hosted window. The browser view is created inside the
+    /// browserHost border.
     /// </summary>
-    internal static class SSODiagnostics
+    public partial class Browser : Window
     {
-        /// <summary>
-        /// Mask the known single-use secrets (SSO completion tokens) that can arrive as query values.
-        /// Applied to any URL before it appears in a log; matching query parameters only, so
-        /// ordinary URLs pass through unchanged.
-        /// </summary>
-        internal static string RedactUrl(string url)
-        {
-            // Null or empty input comes back unchanged, so callers can pass event URLs without
-            // checking them first.
-            if (string.IsNullOrEmpty(url))
-            {
-                return url;
-            }
-
-            // Keeps the parameter name and its separator (group 1) and replaces the value up to
-            // the next &, # or whitespace, so ?code=abc&state=1 becomes ?code=<redacted>&state=1.
-            // Names match regardless of case, but only after a ?, & or #.
-            return SecretQueryPattern.Replace(url, "$1<redacted>");
-        }
-
-        /// <summary>
-        /// Which authentication schemes the server offered, tokens stripped.
-        /// </summary>
-        internal static string AuthSchemes(string headerValue)
-        {
-            // Null, empty or blank headers give an empty string instead of an exception.
-            if (string.IsNullOrWhiteSpace(headerValue))
-            {
-                return "";
-            }
-
-            // Each comma-separated challenge is trimmed and cut at its first space, which keeps
-            // only the scheme name. Empty pieces from stray commas are dropped.
-            var schemes = headerValue.Split(',')
-                .Select(part => part.Trim().Split(' ')[0])
-                .Where(part => part.Length > 0);
-            var result = string.Join(",", schemes);
-
-            // The token marker is added whenever the trimmed header contains any space: Negotiate
-            // abc gives Negotiate <token>, while a bare NTLM gives NTLM.
-            return headerValue.Trim().Contains(" ") ? result + " <token>" : result;
-        }
-
-        /// <summary>
-        /// The Windows identity: user domain, machine and network domain. The network domain lookup
-        /// can block, so it runs off the UI thread and any failure logs as an unavailable marker.
-        /// </summary>
-        internal static void LogWindowsIdentity()
-        {
-            // The task is queued and not awaited, so the caller returns at once and the log line
-            // appears later.
-            Task.Run(() =>
-            {
-                try
-                {
-                    string dnsDomain;
-                    // The inner catch puts the error text in place of the network domain, so the
-                    // other identity values are still logged when the lookup fails.
-                    try
-                    {
-                        dnsDomain = global::System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
-                    }
-                    catch (global::System.Exception ex)
-                    {
-                        dnsDomain = "<unavailable: " + ex.Message + ">";
-                    }
-
-                    // An empty network domain is reported as not domain joined or offline instead
-                    // of as a blank value.
-                    _logger.Info(
-                        "Windows identity: user domain {0}, machine {1}, network domain {2}, interactive session {3}",
-                        Environment.UserDomainName,
-                        Environment.MachineName,
-                        string.IsNullOrEmpty(dnsDomain) ? "<none - not domain joined or offline>" : dnsDomain,
-                        Environment.UserInteractive);
-                }
-                catch (global::System.Exception ex)
-                {
-                    // The outer catch covers the logging call itself, so no exception escapes the
-                    // unobserved task.
-                    _logger.Warn(ex, "Unable to log the Windows identity");
-                }
-            });
-        }
-
-        /// <summary>
-        /// Which proxy the system settings would use for the given URL ("direct" when none).
-        /// </summary>
-        internal static void LogSystemProxy(string url)
-        {
-            Task.Run(() =>
-            {
-                string answer;
-                try
-                {
-                    // A null or relative URL throws here and is logged as unknown, with the
-                    // exception message.
-                    var target = new Uri(url);
-                    var proxy = global::System.Net.WebRequest.GetSystemWebProxy();
-
-                    // A missing proxy or a bypassed target counts as direct.
-                    if (proxy == null || proxy.IsBypassed(target))
-                    {
-                        answer = "direct";
-                    }
-                    else
-                    {
-                        var resolved = proxy.GetProxy(target);
-                        // GetProxy returns the target itself when no proxy applies, so an equal
-                        // result also counts as direct; any other result is logged as the proxy
-                        // address.
-                        answer = resolved == null || resolved == target ? "direct" : resolved.ToString();
-                    }
-                }
-                catch (global::System.Exception ex)
-                {
-                    answer = "<unknown: " + ex.Message + ">";
-                }
-
-                // The URL goes through RedactUrl because callers may pass an address that carries
-                // a single-use value.
-                _logger.Info("SSO window: system proxy for {0}: {1}", RedactUrl(url), answer);
-            });
-        }
-
-        /// <summary>
-        /// Logs the cached Kerberos tickets (server and KDC per ticket) as reported by klist.
-        /// Never logs ticket values.
-        /// </summary>
-        internal static void LogKerberosTicketCache(string reason)
-        {
-            // Runs on the thread pool and is not awaited. The reason argument only labels the log
-            // lines, so entries from different points in the flow can be told apart.
-            Task.Run(() =>
-            {
-                RunKlist(reason);
-            });
-        }
-
-        private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
-
-        // Query parameters whose values are single-use secrets.
-        // Both query and fragment (implicit token) carriers are masked.
-        private static readonly string[] SecretQueryParameters = { "cam_passport", "CAMPassport", "code", "access_token", "id_token", "refresh_token" };
-
-        /// <summary>
-        /// Built once from SecretQueryParameters by escaping each name and joining them into one
-        /// alternation, so adding a name to the array is enough to mask it.
-        /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex SecretQueryPattern = new System.Text.RegularExpressions.Regex(
-            @"([?&#](?:" + string.Join("|", SecretQueryParameters.Select(System.Text.RegularExpressions.Regex.Escape)) + @")=)[^&#\s]*",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
-
-        /// <summary>
-        /// Lines are trimmed before matching, so the ^ anchor sees each klist line without its
-        /// indentation.
-        /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex KlistServerPattern = new System.Text.RegularExpressions.Regex(
-            @"^Server:\s*(.+)$",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
-
-        // klist prints the KDC that issued the ticket on the "Kdc Called" line.
-        private static readonly System.Text.RegularExpressions.Regex KlistKdcPattern = new System.Text.RegularExpressions.Regex(
-            @"^Kdc Called:\s*(.+)$",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
-
-        /// <summary>
-        /// Runs klist and logs "server (KDC kdc)" for every cached ticket.
-        /// </summary>
-        private static void RunKlist(string reason)
-        {
-            try
-            {
-                // Shell execution has to be off for output redirection to work, and CreateNoWindow
-                // keeps a console window from flashing up.
-                var info = new ProcessStartInfo("klist.exe")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    CreateNoWindow = true
-                };
-
-                string output;
-                int exitCode;
-                using (var process = Process.Start(info))
-                {
-                    // Reading starts before the wait so that a large output cannot fill the pipe
-                    // and leave klist blocked while this thread waits for it to exit.
-                    var outputTask = process.StandardOutput.ReadToEndAsync();
-                    // After 5000 ms klist is killed, a warning is logged and nothing is parsed. A
-                    // failing Kill is ignored because the process may have exited in the meantime.
-                    if (!process.WaitForExit(5000))
-                    {
-                        try { process.Kill(); } catch (global::System.Exception) { }
-                        _logger.Warn("Kerberos ticket cache ({0}): klist did not finish within 5 s", reason);
-                        return;
-                    }
-
-                    // After a normal exit the pending read finishes, and Result returns the whole
-                    // output.
-                    output = outputTask.Result ?? "";
-                    exitCode = process.ExitCode;
-                }
-
-                // Trimming removes the carriage returns left over from Windows line endings, and
-                // blank lines are dropped before parsing.
-                var lines = output.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
-
-                // One ticket block is a "Server:" line followed by its "Kdc Called:" line.
-                var tickets = new global::System.Collections.Generic.List<string>();
-                // Holds a Server value until its Kdc Called line arrives. Server: a followed by
-                // Kdc Called: k gives the entry a (KDC k). A Server line followed directly by
-                // another Server line is added on its own as a.
-                string pendingServer = null;
-                foreach (var line in lines)
-                {
-                    if (KlistServerPattern.Match(line) is var serverMatch && serverMatch.Success)
-                    {
-                        if (pendingServer != null)
-                        {
-                            tickets.Add(pendingServer);
-                        }
-
-                        pendingServer = serverMatch.Groups[1].Value.Trim();
-                    }
-                    else if (KlistKdcPattern.Match(line) is var kdcMatch && kdcMatch.Success && pendingServer != null)
-                    {
-                        // A Kdc Called line with no pending server never matches this branch, so
-                        // it is ignored.
-                        tickets.Add(pendingServer + " (KDC " + kdcMatch.Groups[1].Value.Trim() + ")");
-                        pendingServer = null;
-                    }
-                }
-
-                // A server still pending after the last line had no KDC line, so it is added
-                // without one.
-                if (pendingServer != null)
-                {
-                    tickets.Add(pendingServer);
-                }
-
-                if (tickets.Count > 0)
-                {
-                    _logger.Info("Kerberos ticket cache ({0}): {1} ticket(s): {2}", reason, tickets.Count, string.Join("; ", tickets));
-                }
-                else
-                {
-                    // When nothing matched, the exit code and line count are logged instead, so an
-                    // empty cache can be told apart from a klist that printed nothing usable.
-                    _logger.Info("Kerberos ticket cache ({0}): no tickets recognized (klist exit {1}, {2} output line(s))", reason, exitCode, lines.Count);
-                }
-            }
-            catch (global::System.Exception ex)
-            {
-                // Any failure to start or read klist ends as a warning instead of an exception on
-                // the thread pool.
-                _logger.Warn(ex, "Kerberos ticket cache ({0}): unable to run klist", reason);
-            }
-        }
-    }
-
-    public partial class Splash : Window
-    {
-        /// <summary>
-        /// Read only in the constructor, for the icon, title, version, about URL and the IsDesktop
-        /// flag.
-        /// </summary>
+        private static ILogger _logger = LogManager.GetCurrentClassLogger();
         private App _app;
-        /// <summary>
-        /// Created only in loading mode. It stays null in about mode, which is why Window_Closing
-        /// checks it.
-        /// </summary>
-        private DispatcherTimer _timer;
-        private int _counter;
+        private IBrowserView _browserView;
 
         /// <summary>
-        /// The license argument is read only when loading is false, so loading mode never touches
-        /// it.
+        /// True for the shared SSO window: closing it with the normal X button hides it and resets
+        /// it for reuse instead of disposing it, unless the app is closing or reloading.
         /// </summary>
-        public Splash(App app, bool loading, LicenseInfo license)
+        public bool IsPooled { get; private set; }
+
+        /// <summary>
+        /// True while the window is serving an SSO request, between its last show and its
+        /// reset for reuse.
+        /// </summary>
+        public bool IsInUse { get; private set; }
+
+        /// <summary>
+        /// The window's browser view.
+        /// </summary>
+        internal IBrowserView BrowserView => _browserView;
+
+        /// <summary>
+        /// Creates an ordinary window that is disposed on close, not pooled.
+        /// </summary>
+        public Browser(App app) : this(app, false) { }
+
+        // Guards the once-only SSO completion notification: a completing handshake can match the
+        // completion-URL test from several responses and navigations.
+        private readonly object _ssoLock = new object();
+
+        /// <summary>
+        /// Creates the window; <c>pooled</c> marks it as the shared, reusable SSO window.
+        /// </summary>
+        public Browser(App app, bool pooled)
         {
+            // Initialize components
             _app = app;
+            // Set before the view is created, because CreateView and the Closing handler both
+            // depend on it.
+            IsPooled = pooled;
             InitializeComponent();
-            Icon = _app.Icon;
+
             Title = _app.Title;
+            Icon = _app.Icon;
+            Closing += Browser_Closing;
 
-            if (!_app.IsDesktop)
+            // The view lives inside the browserHost border declared in the XAML.
+            _browserView = app.BrowserFactory.CreateView(browserHost, false, pooled);
+
+            // The same event manager goes to the bridge, so page calls and view events go through
+            // one object for this view.
+            var eventManager = new BrowserEventManager(app, this._browserView);
+
+            this._browserView.AttachBridge(new BrowserBridge(app, this, eventManager));
+            this._browserView.LoadCompleted += Browser_LoadCompleted;
+            this._browserView.LoadFailed += Browser_LoadFailed;
+            this._browserView.CloseRequested += Browser_CloseRequested;
+            this._browserView.ResponseReceived += Browser_ResponseReceived;
+        }
+
+        /// <summary>
+        /// Delay before the single retry of a failed navigation in the pooled SSO window.
+        /// One retry, ever: a second failure is logged and not retried.
+        /// </summary>
+        private const int RetryDelayMs = 2000;
+        /// <summary>
+        /// Set by the first retry and cleared only by ResetForReuse, so each pooled session gets at
+        /// most one retry.
+        /// </summary>
+        private bool _retried;
+        // Timer for the delayed retry; stopped and cleared by the reset.
+        private DispatcherTimer _retryTimer;
+        // The address of the current attempt; the retry reloads it.
+        private string _requestedUrl;
+        // When the window was last shown; the lifetime is logged when it closes.
+        private DateTime _shownAt;
+        // Set once this window has reported its SSO completion; reset for pool reuse so the next
+        // handshake notifies again.
+        private bool _ssoCompleteNotified;
+
+        /// <summary>
+        /// Retries a failed navigation of the pooled SSO window once, unless the requested address
+        /// is on the licensed host or SSO has already completed.
+        /// </summary>
+        private void Browser_LoadFailed(object sender, BrowserLoadFailedEventArgs e)
+        {
+            // Only a pooled window that has a requested URL and has not completed SSO is retried.
+            // An unpooled window or a reset one just shows the failure.
+            if (!IsPooled || string.IsNullOrEmpty(_requestedUrl) || IsSSOCompleteNotified())
             {
-                // When IsDesktop is false, the image comes from the logo-slice resource in the ui
-                // assembly.
-                Uri iconUri = new Uri("pack://application:,,,/ui;component/logo-slice.png", UriKind.RelativeOrAbsolute);
-                img.Source = BitmapFrame.Create(iconUri);
+                return;
             }
 
-            txtVersion.Text = "Version: " + _app.Version;
-            txtURL.Text = _app.AboutURL;
+            // The ticket cache is logged on every pooled failure, before deciding whether to
+            // retry.
+            SSODiagnostics.LogKerberosTicketCache("after SSO navigation failure");
 
-            // Loading mode keeps the borderless window and the wait cursor from the XAML and only
-            // animates the status text.
-            if (loading)
+            var requestedUrl = _app.Settings?.UrlInUse;
+            // A requested URL that starts with the app's own UrlInUse, compared without regard to
+            // case, is never retried.
+            if (!string.IsNullOrEmpty(requestedUrl) && _requestedUrl.StartsWith(requestedUrl, StringComparison.OrdinalIgnoreCase))
             {
-                // Time based
-                this._timer = new DispatcherTimer();
-                // A DispatcherTimer ticks on the UI thread, so Timer_Tick can update controls
-                // directly.
-                this._timer.Interval = TimeSpan.FromMilliseconds(1000);
-                this._timer.Tick += new EventHandler(this.Timer_Tick);
-                this._timer.Start();
-                txtLoading.Text = "Starting";
+                return;
             }
-            else
+
+            var failingUrl = SSODiagnostics.RedactUrl(e.Url);
+            if (_retried)
             {
-                // About mode hides the loading text and shows the identity fields and the Copy
-                // button, which start collapsed in the XAML.
-                txtLoading.Visibility = Visibility.Collapsed;
+                _logger.Warn("SSO window: navigation failed again ({0}, HTTP {1}) at {2}; giving up",
+                    e.ErrorCode, e.HttpStatusCode, failingUrl);
+                return;
+            }
 
-                txtCustomerName.Visibility = Visibility.Visible;
-                txtLicense.Visibility = Visibility.Visible;
-                txtComputerDomain.Visibility = Visibility.Visible;
-                txtNetworkDomain.Visibility = Visibility.Visible;
-                txtComputerName.Visibility = Visibility.Visible;
-                txtUserDomain.Visibility = Visibility.Visible;
-                txtUserDnsDomain.Visibility = Visibility.Visible;
-                btnCopy.Visibility = Visibility.Visible;
+            _retried = true;
+            _logger.Warn("SSO window: navigation failed ({0}, HTTP {1}) at {2}; retrying once in {3}ms",
+                e.ErrorCode, e.HttpStatusCode, failingUrl, RetryDelayMs);
 
-                // Each blank licence value shows Not Available instead of an empty label; the
-                // expiry and computer name are shown as given.
-                string customerName = string.IsNullOrEmpty(license.Name) ? "Not Available" : license.Name;
-
-                txtCustomerName.Text = "Customer Name: " + customerName;
-                txtLicense.Text = "License expiry: " + license.Expiry;
-                txtComputerName.Text = "Computer Name: " + license.ComputerName;
-
-                string computerDomain = string.IsNullOrEmpty(license.ComputerDomainName) ? "Not Available" : license.ComputerDomainName;
-                txtComputerDomain.Text = "Computer Domain: " + computerDomain;
-
-                string networkDomain = string.IsNullOrEmpty(license.NetworkDomainName) ? "Not Available" : license.NetworkDomainName;
-                txtNetworkDomain.Text = "Network Domain: " + networkDomain;
-
-                string userDomain = string.IsNullOrEmpty(license.UserDomain) ? "Not Available" : license.UserDomain;
-                txtUserDomain.Text = "User Domain: " + userDomain;
-
-                string userDnsDomain = string.IsNullOrEmpty(license.UserDnsDomain) ? "Not Available" : license.UserDnsDomain;
-                txtUserDnsDomain.Text = "User DNS Domain: " + userDnsDomain;
-
-                // A normal border replaces the borderless style. The window is 350 tall for a
-                // valid licence, or 380 to make room for the red status row.
-                WindowStyle = WindowStyle.SingleBorderWindow;
-                if (license.IsValid)
+            // Keep the user from watching the raw error page during the retry delay.
+            e.ErrorHtml = "<h2>Connecting...</h2><div>The first attempt did not succeed. Retrying the sign-in.</div>";
+            // Stopping any earlier timer first keeps at most one retry pending.
+            StopRetryTimer();
+            _retryTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(RetryDelayMs) };
+            // The tick stops its timer so it fires only once, then checks again. A reset sets
+            // _requestedUrl to null, and completion may arrive during the delay; either one
+            // cancels the reload.
+            EventHandler retryTick = (timerSender, timerArgs) =>
+            {
+                StopRetryTimer();
+                if (_requestedUrl != null && !IsSSOCompleteNotified())
                 {
-                    Height = 350;
+                    _browserView.LoadUrl(_requestedUrl);
+                }
+            };
+            _retryTimer.Tick += retryTick;
+            _retryTimer.Start();
+        }
+
+        private void StopRetryTimer()
+        {
+            if (_retryTimer != null)
+            {
+                _retryTimer.Stop();
+                _retryTimer = null;
+            }
+        }
+
+        /// <summary>
+        /// Whether this window has already reported its SSO completion.
+        /// </summary>
+        private bool IsSSOCompleteNotified()
+        {
+            // The flag is read under the same lock NotifySSOComplete writes it with, so every
+            // caller sees the latest value.
+            lock (_ssoLock)
+            {
+                return _ssoCompleteNotified;
+            }
+        }
+
+        private void Browser_CloseRequested(object sender, EventArgs e)
+        {
+            // Closing goes through Browser_Closing, so a pooled window hides and resets instead of
+            // disposing.
+            this.Close();
+        }
+
+        // A response from this host's SSO completion URL can arrive without a matching
+        // navigation event, so responses are checked as well as navigations.
+        private void Browser_ResponseReceived(object sender, BrowserResponseReceivedEventArgs e)
+        {
+            if (e.Request?.Url != null && e.Request.Url.StartsWith(_app.Settings.UrlInUse + "/auth/token"))
+            {
+                NotifySSOComplete($"response {e.Response.StatusCode} from {SSODiagnostics.RedactUrl(e.Request.Url)}");
+            }
+        }
+
+        // Navigation-level detection of the SSO completion URL.
+        private void Browser_LoadCompleted(object sender, BrowserLoadCompletedEventArgs e)
+        {
+            if (!string.IsNullOrEmpty(e.Url))
+            {
+                // Redacted once; the same text serves the log line and the completion trigger.
+                var safeUrl = SSODiagnostics.RedactUrl(e.Url);
+                _logger.Info("Browser window navigated: {0}", safeUrl);
+                // Uses the same prefix test as the response handler, so whichever fires first
+                // triggers completion.
+                if (e.Url.StartsWith(_app.Settings.UrlInUse + "/auth/token"))
+                {
+                    NotifySSOComplete($"navigation to {safeUrl}");
+                }
+            }
+        }
+
+        private void NotifySSOComplete(string trigger)
+        {
+            // The test and the set happen together under the lock, so completion triggers that
+            // arrive close together notify only once.
+            lock (_ssoLock)
+            {
+                if (_ssoCompleteNotified)
+                {
+                    return;
+                }
+                _ssoCompleteNotified = true;
+            }
+
+            // The trigger URL is already redacted, so no single-use token reaches the log.
+            _logger.Info("SSO completion detected ({0}); notifying browser windows and closing the popup", trigger);
+            // The ticket cache is logged once per completion, after the flag is set.
+            SSODiagnostics.LogKerberosTicketCache("after SSO completion");
+
+            // Let the app refresh the other browser windows, then close this popup. Queued on the
+            // dispatcher rather than run inline on the delivering event.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // The finally block closes the window even when SSOComplete throws. On a pooled
+                // window that close becomes a hide and reset.
+                try
+                {
+                    _app.SSOComplete();
+                }
+                finally
+                {
+                    Close();
+                }
+            }));
+        }
+
+        private void Browser_Closing(object sender, CancelEventArgs e)
+        {
+            // Empty when no request is active, that is, never shown or already reset. A window
+            // shown 12.4 s ago logs after 12 s, with the completion state and the redacted current
+            // or requested URL.
+            var lifetime = _requestedUrl == null
+                ? ""
+                : $" after {(DateTime.UtcNow - _shownAt).TotalSeconds:F0} s ({(IsSSOCompleteNotified() ? "SSO completed" : "closed without SSO completion")}); last url: {SSODiagnostics.RedactUrl(_browserView.Url ?? _requestedUrl)}";
+
+            // Only a pooled window hides, and only while the app is neither closing nor reloading;
+            // in every other case the window really closes.
+            if (IsPooled && !_app.IsClosing && !_app.IsReloading)
+            {
+                // Pool: hide, and reset for the next session instead of disposing
+                // (see ResetForReuse).
+                e.Cancel = true;
+                _logger.Info("SSO window: hidden for reuse{0}", lifetime);
+                Hide();
+                // Hidden first, then reset, so the blank page loads out of sight.
+                ResetForReuse();
+                return;
+            }
+
+            _logger.Info("Browser window closing{0}", lifetime);
+            // The web view is disposed on every real close except during a reload.
+            if (!this._app.IsReloading)
+            {
+                _browserView.DisposeWebView();
+            }
+        }
+
+        /// <summary>
+        /// Returns the shared window to its idle state: stops a pending retry, clears the
+        /// completion and retry flags, marks the window as not in use and blanks the page.
+        /// </summary>
+        private void ResetForReuse()
+        {
+            // The pending retry is stopped first so it cannot reload the old address after the
+            // reset.
+            StopRetryTimer();
+            lock (_ssoLock)
+            {
+                _ssoCompleteNotified = false;
+            }
+
+            _retried = false;
+            // A null request marks the window as idle: the retry tick, the failure handler and the
+            // lifetime text all check it.
+            _requestedUrl = null;
+            IsInUse = false;
+
+            try
+            {
+                // Loads a blank page so the finished session's page does not stay loaded. A
+                // failure here is only logged, so the reset still completes.
+                _browserView.LoadUrl("about:blank");
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn(ex, "Could not blank the pooled SSO window");
+            }
+        }
+
+        internal void Show(string url)
+        {
+            if (!url.Contains("is-desktop-window"))
+            {
+                if (url.Contains("?"))
+                {
+                    url += "&is-desktop-window";
                 }
                 else
                 {
-                    // An invalid licence shows its status text in the bottom row; the row and the
-                    // text box both start collapsed.
-                    txtLicenseStatus.Visibility = Visibility.Visible;
-                    txtLicenseStatus.Text = license.Status;
-
-                    grdStatus.Visibility = Visibility.Visible;
-                    Height = 380;
+                    url += "?is-desktop-window";
                 }
-                // Replaces the wait cursor set in the XAML, since about mode does no loading.
-                Cursor = Cursors.Arrow;
+            }
+
+            // The state is recorded before LoadUrl, so events raised during the load see the
+            // current attempt and its start time.
+            IsInUse = true;
+            _requestedUrl = url;
+            _shownAt = DateTime.UtcNow;
+            _browserView.LoadUrl(url);
+
+            // DefaultSize returns height first and then width.
+            var size = _app.DefaultSize();
+            Height = size[0];
+            Width = size[1];
+            // A pooled window may have been hidden while minimized or maximized, so it is restored
+            // to normal size here.
+            WindowState = WindowState.Normal;
+
+            // The parameterless call resolves to Window.Show and does not recurse into this
+            // method.
+            Show();
+            if (IsPooled)
+            {
+                // Bring the reused window to the front.
+                Activate();
             }
         }
 
-        void Timer_Tick(object sender, EventArgs e)
-        {
-            // The counter counts 1 to 6, then resets and increments, so the text cycles from
-            // Starting. to Starting...... and starts over.
-            if (this._counter > 5) this._counter = 0;
-
-            this._counter++;
-            this.txtLoading.Text = "Starting" + new string('.', this._counter);
-            this.txtLoading.UpdateLayout();
-        }
-
-        private void Window_Closing(object sender, CancelEventArgs e)
-        {
-            // Stops the ticks once the window closes. The null check covers about mode, where no
-            // timer exists.
-            if (this._timer != null)
-            {
-                this._timer.Stop();
-            }
-        }
-
-        private void txtURL_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            // Passes the about URL text straight to Process.Start, which opens it through the
-            // shell.
-            Process.Start(txtURL.Text);
-        }
-
-        private void btnCopy_Click(object sender, RoutedEventArgs e)
-        {
-            // Built from the labels' current text, with the version first.
-            var lines = new System.Collections.Generic.List<string>
-            {
-                txtVersion.Text,
-                txtCustomerName.Text,
-                txtLicense.Text,
-                txtComputerName.Text,
-                txtComputerDomain.Text,
-                txtNetworkDomain.Text,
-                txtUserDomain.Text,
-                txtUserDnsDomain.Text
-            };
-            // The status line is added only when it is visible and not empty, which happens only
-            // for an invalid licence in about mode.
-            if (txtLicenseStatus.Visibility == Visibility.Visible && !string.IsNullOrEmpty(txtLicenseStatus.Text))
-            {
-                lines.Add(txtLicenseStatus.Text);
-            }
-
-            string clipboardText = string.Join(Environment.NewLine, lines);
-            try
-            {
-                // Clipboard access can throw, for example while another process holds the
-                // clipboard; either way the button caption reports the outcome.
-                Clipboard.SetText(clipboardText);
-                btnCopy.Content = "Copied";
-            }
-            catch
-            {
-                btnCopy.Content = "Failed";
-            }
-        }
     }
 }

@@ -1,20 +1,24 @@
+/*
+ * Runs a subset picker as a reusable window. SubsetEditor hosts a web view whose page calls back
+ * into SubsetEditorBrowserBridge, and the bridge writes the picked items, subset and alias onto
+ * the editor and turns its OK button on or off. Show sets the starting values and then either
+ * loads the page or moves to the new path inside it. OK hands the collected state to the App.
+ * Closing only hides the window, so the same view is reused until the application shuts down.
+ */
+using Newtonsoft.Json;
+using Pelbedex.TM1.Helpers;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
-
-using EO.Base;
-using EO.WebBrowser;
-using NLog;
+using System.Windows.Controls;
 
 namespace Pelbedex.TM1.UI
 {
     /// <summary>
-    /// COM-visible so the embedded page can call this bridge's public methods by name from script.
+    /// These COM attributes expose the public methods as a dual interface, so the page's script can
+    /// call SelectedItems, SelectAlias and SelectSubset by name.
     /// </summary>
+    [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDual)]
     [System.Runtime.InteropServices.ComVisible(true)]
     public class SubsetEditorBrowserBridge : BrowserBridge
     {
@@ -26,46 +30,43 @@ namespace Pelbedex.TM1.UI
         }
 
         /// <summary>
-        /// The page passes a JSON array of members. An empty array disables OK but leaves the
-        /// previous Elements list as it was. Only member names are kept, in page order.
+        /// Receives a JSON array of members from the page and keeps only each Name. A non-empty
+        /// array replaces Elements with a fresh list and enables OK, while an empty array disables
+        /// OK and leaves the previous list as it was.
         /// </summary>
         public void SelectedItems(string elements)
         {
-            API.Member[] members = Newtonsoft.Json.JsonConvert.DeserializeObject<API.Member[]>(elements);
-            this.editor.btnOK.IsEnabled = members.Length > 0;
-            if (members.Length > 0)
+            API.Member[] values = JsonConvert.DeserializeObject<API.Member[]>(elements);
+            this.editor.btnOK.IsEnabled = (values.Length != 0);
+
+            if (values.Length != 0)
             {
-                this.editor.Elements = new List<String>();
-                foreach (var m in members)
+                this.editor.Elements = new List<string>();
+                foreach (var value in values)
                 {
-                    this.editor.Elements.Add(m.Name);
+                    this.editor.Elements.Add(value.Name);
                 }
             }
         }
 
-        /// <summary>
-        /// Null and empty alias are both stored as an empty string, so Alias is never null after a
-        /// page call.
-        /// </summary>
         public void SelectAlias(string alias)
         {
-            if(String.IsNullOrEmpty(alias))
+            if (string.IsNullOrEmpty(alias))
             {
                 this.editor.Alias = "";
+                return;
             }
-            else
-            {
-                this.editor.Alias = alias;
-            }
+
+            this.editor.Alias = alias;
         }
 
         /// <summary>
-        /// Changing subset discards any earlier selection and disables OK until the page reports
-        /// new selected items. The placeholder "---" counts as no subset.
+        /// An empty value or the "---" entry both become an empty Subset. Any subset change clears
+        /// Elements and disables OK, so a new pick is needed before confirming.
         /// </summary>
         public void SelectSubset(string subset)
         {
-            if (String.IsNullOrEmpty(subset) || subset == "---")
+            if (string.IsNullOrEmpty(subset) || subset == "---")
             {
                 this.editor.Subset = "";
             }
@@ -73,88 +74,89 @@ namespace Pelbedex.TM1.UI
             {
                 this.editor.Subset = subset;
             }
-            this.editor.Elements = new List<String>();
+
+            this.editor.Elements = new List<string>();
             this.editor.btnOK.IsEnabled = false;
         }
     }
 
-    public partial class SubsetEditor : System.Windows.Window
+    /// <summary>
+    /// Interaction logic for SubsetEditor.xaml
+    /// </summary>
+    public partial class SubsetEditor : Window
     {
-        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private App _app;
-        public string Cell { get; private set; }
+        private IBrowserView _browserView;
+        private bool _pageLoaded;
+        private static NLog.ILogger _logger = NLog.LogManager.GetCurrentClassLogger();
 
+        public string Cell { get; private set; }
         public string[] Arguments { get; private set; }
-        public string Subset { get; internal set; }
-        public List<String> Elements { get; internal set; }
-        public String Alias { get; internal set; }
 
         /// <summary>
-        /// The page is preloaded and waited on before it is attached, so the bridge and zoom are
-        /// set on a WebView that already exists. The window is built once and reused by Show.
+        /// Set by Show and then updated by the bridge as the page reports changes; OK passes these
+        /// values on.
         /// </summary>
+        public string Subset { get; internal set; }
+        public List<string> Elements { get; internal set; }
+        public string Alias { get; internal set; }
+
+        internal IBrowserView BrowserView => _browserView;
+
         public SubsetEditor(App app)
         {
-            this._app = app;
+            _app = app;
             InitializeComponent();
-            this.Icon = (ImageSource)_app.Icon;
+            this.Icon = _app.Icon;
             this.Closing += SubsetEditor_Closing;
 
-            string url = String.Format("{0}/#/?is-desktop-window&no-navigation", _app.Settings.UrlInUse);
-            var size = _app.DefaultSize();
-            PreloadTask preloadTask = EO.WebBrowser.WebView.Preload((int)size[0], (int)size[1], url);
-            preloadTask.WebView.RequestPermissions += WebView_RequestPermissions;
-            // Blocks the UI thread until the preload finishes.
-            preloadTask.WaitOne();
-            this.webcontrol.WebView = preloadTask.WebView;
+            // The view is preloaded with the base page so it is ready before the first Show
+            // supplies a dimension path.
+            var uri = string.Format("{0}/#/?is-desktop-window&no-navigation", _app.Settings.UrlInUse);
+            _browserView = _app.BrowserFactory.CreatePreloadedView(browserHost, uri, allowPermissionRequests: true);
+            // Once this flag is set, later Show calls navigate by script inside the already loaded
+            // page.
+            _browserView.LoadCompleted += (sender, args) =>
+            {
+                _pageLoaded = true;
+            };
 
-            BrowserEventManager browserEventManager = new BrowserEventManager(app, webcontrol);
-            this.webcontrol.WebView.ObjectForScripting = new SubsetEditorBrowserBridge(_app, this, browserEventManager);
+            var browserEventManager = new BrowserEventManager(app, _browserView as IBrowserView);
+            _browserView.AttachBridge(new SubsetEditorBrowserBridge(_app, this, browserEventManager));
 
-            // A zoom factor of zero or less is ignored and the browser default stays.
+            // Only a positive configured zoom is applied; a null or non-positive value keeps the
+            // view's default.
             if (_app.Settings.ZoomFactor.HasValue)
             {
                 if (_app.Settings.ZoomFactor.Value > 0)
                 {
-                    this.webcontrol.WebView.ZoomFactor = _app.Settings.ZoomFactor.Value;
+                    _browserView.ZoomFactor = _app.Settings.ZoomFactor.Value;
                 }
             }
         }
 
-        /// <summary>
-        /// Every permission the page asks for is granted.
-        /// </summary>
-        private void WebView_RequestPermissions(object sender, EO.WebBrowser.RequestPermissionEventArgs e)
+        private void SubsetEditor_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            e.Allow();
-        }
-
-        /// <summary>
-        /// Unless the whole app is shutting down, closing only hides the window, so the preloaded
-        /// browser survives for the next Show. Disposal happens only on app shutdown.
-        /// </summary>
-        private void SubsetEditor_Closing(object sender, CancelEventArgs e)
-        {
-            if (!_app.IsClosing)
+            // Outside shutdown or reload, the close is cancelled and the window hidden, which
+            // keeps the web view alive for the next Show. The web view is disposed only on
+            // shutdown, not on reload.
+            if (!_app.IsClosing && !_app.IsReloading)
             {
                 e.Cancel = true;
-                this.webcontrol.WebView.EvalScript("if(typeof arcFrameHide === \"function\") arcFrameHide();");
+
+                _browserView.EvalScript($"if(typeof arcFrameHide === \"function\") arcFrameHide();");
                 this.Hide();
             }
             else
             {
-                this.webcontrol.WebView.Dispose();
-                this.webcontrol.Dispose();
+                if (_app.IsClosing)
+                {
+                    _browserView.DisposeWebView();
+                }
             }
         }
 
-        /// <summary>
-        /// Reuses the hidden window: stores the caller's context, then tells the already loaded
-        /// page to navigate and clear old selections. The page functions are checked for existence,
-        /// so a page without them is left as is.
-        /// </summary>
-        internal void Show(string cell, string[] arguments,
-            string instance, string dimension, string hierarchy, string subset, string alias, string element)
+        internal void Show(string cell, string[] arguments, string instance, string dimension, string hierarchy, string subset, string alias, string element)
         {
             try
             {
@@ -163,50 +165,60 @@ namespace Pelbedex.TM1.UI
                 this.Subset = subset;
                 this.Alias = alias;
 
+                // DefaultSize gives the height first and the width second.
                 var size = _app.DefaultSize();
-
-                // Height takes size[0] and Width takes size[1].
                 this.Height = size[0];
                 this.Width = size[1];
+                this.WindowState = WindowState.Normal;
 
-                this.WindowState = System.Windows.WindowState.Normal;
+                string arcPath = $"/#/dimension/{Helper.EncodeName(instance)}/{Helper.EncodeName(dimension)}/{Helper.EncodeName(hierarchy)}/subset/{Helper.EncodeName(subset)}?is-desktop-window&no-navigation&alias={Helper.EncodeName(alias)}";
 
-                string url = String.Format("/#/dimension/{0}/{1}/{2}/subset/{3}?is-desktop-window&no-navigation&alias={4}", 
-                    Helper.EncodeName(instance), Helper.EncodeName(dimension), Helper.EncodeName(hierarchy), Helper.EncodeName(subset), Helper.EncodeName(alias));
+                // Before the first LoadCompleted, the full URL is loaded. After that, arcNavigate
+                // moves to the path and arcClearSubsetSelections drops the previous picks. Each
+                // call is guarded by a typeof check, so a page without those functions ignores it.
+                if (!_pageLoaded)
+                {
+                    _browserView.LoadUrl(_app.Settings.UrlInUse + arcPath);
+                }
+                else
+                {
+                    _browserView.EvalScript($"if(typeof arcNavigate === \"function\") arcNavigate(\"{arcPath}\");");
+                    _browserView.EvalScript($"if(typeof arcClearSubsetSelections === \"function\") arcClearSubsetSelections();");
+                }
 
-                this.webcontrol.WebView.EvalScript("if(typeof arcNavigate === \"function\") arcNavigate(\"" + url + "\");");
-                this.webcontrol.WebView.EvalScript("if(typeof arcClearSubsetSelections === \"function\") arcClearSubsetSelections();");
                 this.Show();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Unable to open subset editor");
-                MessageBox.Show("Unable to open subset editor", "Subset Editor", MessageBoxButton.OK, MessageBoxImage.Hand);
-            }
 
+                MessageBox.Show("Unable to open subset editor", "Subset Editor", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
+        #region Events
         /// <summary>
-        /// Close only hides the window here (see the Closing handler), so the properties read below
-        /// are still intact.
+        /// Close is turned into a hide unless the app is shutting down, so the editor's properties
+        /// can still be read when the selection event is raised right after.
         /// </summary>
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
 
-            var args = new ElementSelectedEventArgs();
-            args.Cell = this.Cell;
-            args.Arguments = this.Arguments;
-            args.Subset = this.Subset;
-            args.Alias = this.Alias;
-            args.Elements = this.Elements;
-
-            this._app.OnElementSelected(args);
+            _app.OnElementSelected(new ElementSelectedEventArgs()
+            {
+                Cell = this.Cell,
+                Arguments = this.Arguments,
+                Subset = this.Subset,
+                Alias = this.Alias,
+                Elements = this.Elements
+            });
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
+        #endregion
     }
 }
