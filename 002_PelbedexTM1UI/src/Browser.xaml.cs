@@ -118,10 +118,10 @@ namespace Pelbedex.TM1.UI
             // retry.
             SSODiagnostics.LogKerberosTicketCache("after SSO navigation failure");
 
-            var requestedUrl = _app.Settings?.UrlInUse;
+            var urlInUse = _app.Settings?.UrlInUse;
             // A requested URL that starts with the app's own UrlInUse, compared without regard to
             // case, is never retried.
-            if (!string.IsNullOrEmpty(requestedUrl) && _requestedUrl.StartsWith(requestedUrl, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(urlInUse) && _requestedUrl.StartsWith(urlInUse, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

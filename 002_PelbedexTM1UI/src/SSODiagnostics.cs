@@ -81,9 +81,9 @@ namespace Pelbedex.TM1.UI
                     // other identity values are still logged when the lookup fails.
                     try
                     {
-                        dnsDomain = global::System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                        dnsDomain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
                     }
-                    catch (global::System.Exception ex)
+                    catch (Exception ex)
                     {
                         dnsDomain = "<unavailable: " + ex.Message + ">";
                     }
@@ -97,7 +97,7 @@ namespace Pelbedex.TM1.UI
                         string.IsNullOrEmpty(dnsDomain) ? "<none - not domain joined or offline>" : dnsDomain,
                         Environment.UserInteractive);
                 }
-                catch (global::System.Exception ex)
+                catch (Exception ex)
                 {
                     // The outer catch covers the logging call itself, so no exception escapes the
                     // unobserved task.
@@ -119,7 +119,7 @@ namespace Pelbedex.TM1.UI
                     // A null or relative URL throws here and is logged as unknown, with the
                     // exception message.
                     var target = new Uri(url);
-                    var proxy = global::System.Net.WebRequest.GetSystemWebProxy();
+                    var proxy = System.Net.WebRequest.GetSystemWebProxy();
 
                     // A missing proxy or a bypassed target counts as direct.
                     if (proxy == null || proxy.IsBypassed(target))
@@ -135,7 +135,7 @@ namespace Pelbedex.TM1.UI
                         answer = resolved == null || resolved == target ? "direct" : resolved.ToString();
                     }
                 }
-                catch (global::System.Exception ex)
+                catch (Exception ex)
                 {
                     answer = "<unknown: " + ex.Message + ">";
                 }
@@ -214,7 +214,7 @@ namespace Pelbedex.TM1.UI
                     // failing Kill is ignored because the process may have exited in the meantime.
                     if (!process.WaitForExit(5000))
                     {
-                        try { process.Kill(); } catch (global::System.Exception) { }
+                        try { process.Kill(); } catch (Exception) { }
                         _logger.Warn("Kerberos ticket cache ({0}): klist did not finish within 5 s", reason);
                         return;
                     }
@@ -230,7 +230,7 @@ namespace Pelbedex.TM1.UI
                 var lines = output.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
 
                 // One ticket block is a "Server:" line followed by its "Kdc Called:" line.
-                var tickets = new global::System.Collections.Generic.List<string>();
+                var tickets = new System.Collections.Generic.List<string>();
                 // Holds a Server value until its Kdc Called line arrives. Server: a followed by
                 // Kdc Called: k gives the entry a (KDC k). A Server line followed directly by
                 // another Server line is added on its own as a.
@@ -273,7 +273,7 @@ namespace Pelbedex.TM1.UI
                     _logger.Info("Kerberos ticket cache ({0}): no tickets recognized (klist exit {1}, {2} output line(s))", reason, exitCode, lines.Count);
                 }
             }
-            catch (global::System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure to start or read klist ends as a warning instead of an exception on
                 // the thread pool.

@@ -59,7 +59,6 @@ namespace Pelbedex.TM1.UI
             this.Width = width;
 
             // Build the WebView2 embedded view inside the host created at each instantiation
-            BrowserEventManager browserEventManager;
             try
             {
                 var url = string.Format("{0}/#/?is-desktop", _app.Settings.UrlInUse);
@@ -76,7 +75,7 @@ namespace Pelbedex.TM1.UI
                 _browserView = _app.BrowserFactory.CreateView(browserHost, true, false);
             }
 
-            browserEventManager = new BrowserEventManager(app, _browserView);
+            var browserEventManager = new BrowserEventManager(app, _browserView);
             _browserView.AttachBridge(new ServerExplorerBrowserBridge(app, this, browserEventManager));
 
             _loginDebounceTimer = new System.Timers.Timer(500);

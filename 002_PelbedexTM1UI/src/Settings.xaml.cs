@@ -181,7 +181,7 @@ namespace Pelbedex.TM1.UI
 
             // Matching on Tag is exact and case-sensitive: a stored "info" finds no item and
             // leaves the box empty, and OK then saves "Info".
-            var logLevel = _settings.LogLevel ?? "Info";
+            var logLevel = _settings.LogLevel ?? Pelbedex.TM1.Settings.DefaultLogLevel;
             cmbLogLevel.SelectedItem = cmbLogLevel.Items.Cast<ComboBoxItem>().FirstOrDefault(x => (string)x.Tag == logLevel);
 
             if (!_remoteOnly)
@@ -300,7 +300,7 @@ namespace Pelbedex.TM1.UI
                 _settings.EnablePulseLogging = chkEnablePulseLogging.IsChecked;
 
                 var logLevelItem = cmbLogLevel.SelectedItem as ComboBoxItem;
-                _settings.LogLevel = logLevelItem != null ? (string)logLevelItem.Tag : "Info";
+                _settings.LogLevel = logLevelItem != null ? (string)logLevelItem.Tag : Pelbedex.TM1.Settings.DefaultLogLevel;
 
                 // The local file is written before settings.yml, so if the second save throws, the
                 // first is already on disk when the error box appears.

@@ -121,7 +121,7 @@ namespace Pelbedex.TM1.UI
                 _pageLoaded = true;
             };
 
-            var browserEventManager = new BrowserEventManager(app, _browserView as IBrowserView);
+            var browserEventManager = new BrowserEventManager(app, _browserView);
             _browserView.AttachBridge(new SubsetEditorBrowserBridge(_app, this, browserEventManager));
 
             // Only a positive configured zoom is applied; a null or non-positive value keeps the

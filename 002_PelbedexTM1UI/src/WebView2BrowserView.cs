@@ -403,7 +403,7 @@ namespace Pelbedex.TM1.UI {
                 }
                 return task.Result;
             } catch (Exception ex) {
-                _logger.Error(ex, "EvalScript failed: {0}", new object[] { script });
+                _logger.Error(ex, "EvalScript failed: {0}", script);
                 return null;
             }
         }
@@ -549,7 +549,7 @@ namespace Pelbedex.TM1.UI {
                     _logger.Info("window.external withheld from non-Arc origin: {0}", e.Uri);
                 }
             } catch (Exception ex) {
-                _logger.Warn(ex, "Unable to update the window.external exposure for {0}", new object[] { e.Uri });
+                _logger.Warn(ex, "Unable to update the window.external exposure for {0}", e.Uri);
             }
         }
 
@@ -624,7 +624,7 @@ namespace Pelbedex.TM1.UI {
                     }
                     await Core.ExecuteScriptAsync(script);
                 } catch (Exception ex) {
-                    _logger.Error(ex, "Unable to start the download of {0}", new object[] { url });
+                    _logger.Error(ex, "Unable to start the download of {0}", url);
                     PendingDownload pending;
                     // Failure is reported only if DownloadStarting has not already claimed the
                     // entry.
@@ -721,7 +721,7 @@ namespace Pelbedex.TM1.UI {
                 }
                 return cookies;
             } catch (Exception ex) {
-                _logger.Warn(ex, "Browser cookie read failed for {0}", new object[] { url });
+                _logger.Warn(ex, "Browser cookie read failed for {0}", url);
                 notReadyReason = "browser cookie read failed: " + ex.Message;
                 return null;
             }
@@ -752,7 +752,7 @@ namespace Pelbedex.TM1.UI {
                     }
                     result.Add(converted);
                 } catch (Exception ex) {
-                    _logger.Warn(ex, "Skipping browser cookie that could not be converted: {0}", new object[] { cookie.Name });
+                    _logger.Warn(ex, "Skipping browser cookie that could not be converted: {0}", cookie.Name);
                 }
             }
             return result;
@@ -904,7 +904,7 @@ namespace Pelbedex.TM1.UI {
                         e.Cancel = true;
                     }
                 } catch (Exception ex) {
-                    _logger.Error(ex, "Save As dialog failed; canceling download of {0}", new object[] { uri });
+                    _logger.Error(ex, "Save As dialog failed; canceling download of {0}", uri);
                     e.Cancel = true;
                 } finally {
                     // Completed in finally so the download never stays waiting, even when the
@@ -1015,7 +1015,7 @@ namespace Pelbedex.TM1.UI {
                 string shortId = id.Length > 6 ? id.Substring(id.Length - 6) : id;
                 trace(parameters, shortId);
             } catch (Exception ex) {
-                _logger.Debug(ex, "Net trace: unable to process {0}", new object[] { eventName });
+                _logger.Debug(ex, "Net trace: unable to process {0}", eventName);
             }
         }
 
@@ -1230,7 +1230,7 @@ namespace Pelbedex.TM1.UI {
                         try {
                             handler(this, new BrowserResponseReceivedEventArgs { Request = request, Response = response });
                         } catch (Exception ex) {
-                            _logger.Error(ex, "ResponseReceived handler failed for {0}", new object[] { request.Url });
+                            _logger.Error(ex, "ResponseReceived handler failed for {0}", request.Url);
                         }
                     });
                 }

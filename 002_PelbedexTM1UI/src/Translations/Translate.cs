@@ -101,9 +101,9 @@ namespace Pelbedex.TM1.UI.Translations
         [JsonProperty("CONVERT_BOOK")]
         public string ConvertBook { get; set; }
         [JsonProperty("EDITION")]
-        #region Help
-
         public string Edition { get; set; }
+
+        #region Help
         /// <summary>
         /// Typed as object so each help entry keeps whatever JSON structure the file gives it. The
         /// merge checks these entries only for null, not for blank text.
