@@ -3643,7 +3643,7 @@ namespace Pelbedex.TM1.API
         {
             try
             {
-                var req = new RestRequest(url, Method.POST);
+                var req = new RestRequest(url.ToString(), Method.POST);
                 req.AddHeader("Accept-Encoding", "gzip,deflate");
 
                 var body = Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = newName });
